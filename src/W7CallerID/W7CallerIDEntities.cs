@@ -1,0 +1,123 @@
+namespace W7CallerID {
+    using System.Data.Objects;
+    using System.Data.EntityClient;
+    
+    
+    /// <summary>
+    /// Unit of work over the caller-ID store. It tracks every entity it loads or adds until
+    /// SaveChanges. As with any ObjectContext, one instance should not be shared across threads.
+    /// </summary>
+    public class W7CallerIDEntities : ObjectContext {
+        
+        private ObjectSet<caller> _callers;
+        
+        private ObjectSet<log> _logs;
+        
+        private ObjectSet<modem> _modems;
+        
+        private ObjectSet<receiver> _receivers;
+        
+        private ObjectSet<setting> _settings;
+        
+        private ObjectSet<email> _emails;
+
+        public ObjectSet<caller> callers {
+            // NoInlining together with NoOptimization keeps each accessor as its own unoptimized
+            // stack frame. The same pair is applied to every member in these files.
+            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
+            get {
+                // The set is built on first access and then cached, so every later read on this
+                // context returns the same ObjectSet. The name passed must match the entity set
+                // name in the model, or creation fails at runtime.
+                if ((this._callers == null)) {
+                    this._callers = this.CreateObjectSet<caller>(@"callers");
+                }
+                return this._callers;
+            }
+        }
+
+        public ObjectSet<log> logs {
+            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
+            get {
+                if ((this._logs == null)) {
+                    this._logs = this.CreateObjectSet<log>(@"logs");
+                }
+                return this._logs;
+            }
+        }
+        
+        public ObjectSet<modem> modems {
+            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
+            get {
+                if ((this._modems == null)) {
+                    this._modems = this.CreateObjectSet<modem>(@"modems");
+                }
+                return this._modems;
+            }
+        }
+        
+        public ObjectSet<receiver> receivers {
+            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
+            get {
+                if ((this._receivers == null)) {
+                    this._receivers = this.CreateObjectSet<receiver>(@"receivers");
+                }
+                return this._receivers;
+            }
+        }
+        
+        public ObjectSet<setting> settings {
+            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
+            get {
+                if ((this._settings == null)) {
+                    this._settings = this.CreateObjectSet<setting>(@"settings");
+                }
+                return this._settings;
+            }
+        }
+        
+        public ObjectSet<email> emails {
+            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
+            get {
+                if ((this._emails == null)) {
+                    this._emails = this.CreateObjectSet<email>(@"emails");
+                }
+                return this._emails;
+            }
+        }
+        
+        [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
+        public void AddTocallers(caller caller) {
+            // Marks the caller as Added; the row is inserted only on the next SaveChanges. The
+            // string must match the "callers" set name used by the property above.
+            base.AddObject("callers", caller);
+        }
+        
+        [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
+        public void AddTologs(log log) {
+            // Same pattern for the logs set. The entity set name is checked only at runtime, so a
+            // typo here compiles fine.
+            base.AddObject("logs", log);
+        }
+        
+        [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
+        public void AddTomodems(modem modem) {
+            base.AddObject("modems", modem);
+        }
+        
+        [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
+        public void AddToreceivers(receiver receiver) {
+            base.AddObject("receivers", receiver);
+        }
+        
+        [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
+        public void AddTosettings(setting setting) {
+            base.AddObject("settings", setting);
+        }
+        
+        [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
+        public void AddToemails(email email) {
+            base.AddObject("emails", email);
+        }
+    }
+}
