@@ -34,10 +34,9 @@ namespace Utilities
 	            log.Error( msg );
                 System.Windows.Forms.MessageBox.Show( msg );
             }
-            // Entity Framework format: model metadata resources, the SQL Server Compact 4.0
+            // Entity Framework format: model metadata files, the SQL Server Compact 4.0
             // provider, and the inner provider string wrapped in escaped quotes.
-            return "Metadata=res://*/W7CallerID.edmx"
-                    + "|assembly.csdl"
+            return "Metadata=assembly.csdl"
                     + "|assembly.ssdl"
                     + "|assembly.msl;"
                     + "provider=System.Data.SqlServerCe.4.0;"

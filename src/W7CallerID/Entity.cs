@@ -1,6 +1,6 @@
 using System;
-using System.Data.Objects.DataClasses;
-using System.Data.Objects;
+using System.Data.Entity.Core.Objects.DataClasses;
+using System.Data.Entity.Core.Objects;
 using System.Linq;
 using System.Runtime.Serialization;
 
@@ -408,7 +408,7 @@ namespace W7CallerID
         /// <summary>
         /// 根据MAC获取数据库序号
         /// </summary>
-        public static string DatabaseIndex(string mac)
+        public static string DatabaseIndex(this string mac)
         {
             // A null or short mac, a non-hex pair, an out-of-range substring or a parse overflow
             // all return string.Empty. Callers must treat empty as no result.

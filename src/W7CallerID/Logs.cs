@@ -233,7 +233,7 @@ namespace W7CallerID
             {
                 var db = new W7CallerIDEntities(SystemHelper.GetConnectionString());
 
-                System.Data.Objects.ObjectSet<log> set = db.logs;
+                System.Data.Entity.Core.Objects.ObjectSet<log> set = db.logs;
 
                 var logs = from log in set
                            select log;

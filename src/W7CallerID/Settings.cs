@@ -14,6 +14,7 @@ using Google.Contacts;
 using Google.GData.Client;
 using NLog;
 using Outlook = Microsoft.Office.Interop.Outlook;
+using W7CallerID.modules;
 
 namespace W7CallerID
 {

@@ -1,6 +1,12 @@
+using System.Data.Entity.Core.Metadata.Edm;
+using System.Data.Entity.Core.Objects.DataClasses;
+
+[assembly: EdmSchema]
+[assembly: EdmRelationship("W7CallerIDModel", "FK_Caller", "caller", RelationshipMultiplicity.One, typeof(W7CallerID.caller), "log", RelationshipMultiplicity.Many, typeof(W7CallerID.log), true)]
+
 namespace W7CallerID {
-    using System.Data.Objects;
-    using System.Data.EntityClient;
+    using System.Data.Entity.Core.Objects;
+    using System.Data.Entity.Core.EntityClient;
     
     
     /// <summary>
@@ -20,6 +26,9 @@ namespace W7CallerID {
         private ObjectSet<setting> _settings;
         
         private ObjectSet<email> _emails;
+
+        public W7CallerIDEntities(string connectionString) : base(connectionString, "W7CallerIDEntities") {
+        }
 
         public ObjectSet<caller> callers {
             // NoInlining together with NoOptimization keeps each accessor as its own unoptimized

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data;
-using System.Data.Objects;
+using System.Data.Entity.Core.Objects;
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -739,7 +739,7 @@ namespace W7CallerID
                 {
                     setting set = new setting();
                     set.account = MacAddress;
-                    set.hash = MacAddress;
+                    set.hash = callDurationStatic.ToString();
                     set.activedate = DateTime.Now;
                     database.settings.AddObject(set);
                     database.SaveChanges();
