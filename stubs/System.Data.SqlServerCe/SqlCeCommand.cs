@@ -49,7 +49,13 @@ namespace System.Data.SqlServerCe
         protected override DbTransaction DbTransaction
         {
             get { return inner.Transaction; }
-            set { inner.Transaction = (SqliteTransaction)value; }
+            set
+            {
+                if (value != null || inner.Connection != null)
+                {
+                    inner.Transaction = (SqliteTransaction)value;
+                }
+            }
         }
 
         protected override DbParameterCollection DbParameterCollection => inner.Parameters;

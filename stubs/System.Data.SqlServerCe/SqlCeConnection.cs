@@ -1,6 +1,8 @@
 // Stand-in for SQL Server Compact 4.0's connection (not served, Windows only): the .sdf file is a
 // SQLite database opened through Mono.Data.Sqlite. INFORMATION_SCHEMA.COLUMNS is answered from the
 // file's own tables, and CHARINDEX, which generated SQL calls, is registered as a function.
+// It enlists in no ambient transaction: the program uses none, and Mono's ServiceHost.Open leaves
+// one behind on its thread, which would hold the file's lock.
 using System.Data;
 using System.Data.Common;
 using Mono.Data.Sqlite;
@@ -34,7 +36,7 @@ namespace System.Data.SqlServerCe
             set
             {
                 connectionString = value ?? "";
-                Inner.ConnectionString = "Data Source=" + DataSourceOf(connectionString);
+                Inner.ConnectionString = "Data Source=" + DataSourceOf(connectionString) + ";Enlist=False";
             }
         }
 
