@@ -115,6 +115,8 @@ namespace W7CallerID.Tests
         /// <summary>The messages the program has logged so far.</summary>
         public static IList<string> Logged => LogManager.Configuration.FindTargetByName<MemoryTarget>("memory").Logs;
 
+        public static string LoggedText => string.Join("\n", Logged);
+
         /// <summary>Waits up to the timeout for the condition.</summary>
         public static bool Eventually(Func<bool> condition, int seconds = 20)
         {
