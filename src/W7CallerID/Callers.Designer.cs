@@ -25,6 +25,12 @@ namespace W7CallerID
             this.lblFilter = new System.Windows.Forms.Label();
             this.txtFilter = new System.Windows.Forms.TextBox();
             this.dgvResults = new System.Windows.Forms.DataGridView();
+            this.colId = new System.Windows.Forms.DataGridViewTextBoxColumn();
+            this.colName = new System.Windows.Forms.DataGridViewTextBoxColumn();
+            this.colNumber = new System.Windows.Forms.DataGridViewTextBoxColumn();
+            this.colImage = new W7CallerID.PictureColumn();
+            this.colBlocked = new System.Windows.Forms.DataGridViewCheckBoxColumn();
+            this.colPhoneType = new System.Windows.Forms.DataGridViewTextBoxColumn();
             this.tabDetail = new System.Windows.Forms.TabPage();
             this.lblName = new System.Windows.Forms.Label();
             this.lblNumber = new System.Windows.Forms.Label();
@@ -110,8 +116,16 @@ namespace W7CallerID
             this.dgvResults.Anchor = ((System.Windows.Forms.AnchorStyles)((((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom) 
             | System.Windows.Forms.AnchorStyles.Left) 
             | System.Windows.Forms.AnchorStyles.Right)));
+            this.dgvResults.AutoGenerateColumns = false;
             this.dgvResults.BackgroundColor = System.Drawing.SystemColors.Window;
             this.dgvResults.ColumnHeadersHeightSizeMode = System.Windows.Forms.DataGridViewColumnHeadersHeightSizeMode.AutoSize;
+            this.dgvResults.Columns.AddRange(new System.Windows.Forms.DataGridViewColumn[] {
+            this.colId,
+            this.colName,
+            this.colNumber,
+            this.colImage,
+            this.colBlocked,
+            this.colPhoneType});
             this.dgvResults.Location = new System.Drawing.Point(4, 43);
             this.dgvResults.Name = "dgvResults";
             this.dgvResults.ReadOnly = true;
@@ -120,6 +134,48 @@ namespace W7CallerID
             this.dgvResults.SelectionMode = System.Windows.Forms.DataGridViewSelectionMode.FullRowSelect;
             this.dgvResults.Size = new System.Drawing.Size(425, 328);
             this.dgvResults.TabIndex = 0;
+            // 
+            // colId
+            // 
+            this.colId.DataPropertyName = "caller_id";
+            this.colId.HeaderText = "caller_id";
+            this.colId.Name = "colId";
+            this.colId.ReadOnly = true;
+            // 
+            // colName
+            // 
+            this.colName.DataPropertyName = "caller_name";
+            this.colName.HeaderText = "caller_name";
+            this.colName.Name = "colName";
+            this.colName.ReadOnly = true;
+            // 
+            // colNumber
+            // 
+            this.colNumber.DataPropertyName = "caller_number";
+            this.colNumber.HeaderText = "caller_number";
+            this.colNumber.Name = "colNumber";
+            this.colNumber.ReadOnly = true;
+            // 
+            // colImage
+            // 
+            this.colImage.DataPropertyName = "caller_image";
+            this.colImage.HeaderText = "caller_image";
+            this.colImage.Name = "colImage";
+            this.colImage.ReadOnly = true;
+            // 
+            // colBlocked
+            // 
+            this.colBlocked.DataPropertyName = "caller_blocked";
+            this.colBlocked.HeaderText = "caller_blocked";
+            this.colBlocked.Name = "colBlocked";
+            this.colBlocked.ReadOnly = true;
+            // 
+            // colPhoneType
+            // 
+            this.colPhoneType.DataPropertyName = "caller_phonetype";
+            this.colPhoneType.HeaderText = "caller_phonetype";
+            this.colPhoneType.Name = "colPhoneType";
+            this.colPhoneType.ReadOnly = true;
             // 
             // tabDetail
             // 
@@ -280,6 +336,12 @@ namespace W7CallerID
         private System.Windows.Forms.TabControl tabMain;
         private System.Windows.Forms.TabPage tabList;
         private System.Windows.Forms.DataGridView dgvResults;
+        private System.Windows.Forms.DataGridViewTextBoxColumn colId;
+        private System.Windows.Forms.DataGridViewTextBoxColumn colName;
+        private System.Windows.Forms.DataGridViewTextBoxColumn colNumber;
+        private W7CallerID.PictureColumn colImage;
+        private System.Windows.Forms.DataGridViewCheckBoxColumn colBlocked;
+        private System.Windows.Forms.DataGridViewTextBoxColumn colPhoneType;
         private System.Windows.Forms.TabPage tabDetail;
         private System.Windows.Forms.TextBox txtFilter;
         private System.Windows.Forms.Button btnPicture;

@@ -77,7 +77,7 @@ namespace W7CallerID
             
             // Hide unused columns
             dgvResults.Columns[0].Visible = false; // caller_id
-            dgvResults.Columns[6].Visible = false; // caller_phonetype
+            dgvResults.Columns[5].Visible = false; // caller_phonetype
 
             dgvResults.Columns[1].Width = 120;  //name
             dgvResults.Columns[2].Width = 90;   //number

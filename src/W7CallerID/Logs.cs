@@ -269,6 +269,11 @@ namespace W7CallerID
             System.Windows.Forms.DataGridViewCellStyle dataGridViewCellStyle1 = new System.Windows.Forms.DataGridViewCellStyle();
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(Logs));
             this.logGrid = new System.Windows.Forms.DataGridView();
+            this.phoneColumn = new System.Windows.Forms.DataGridViewTextBoxColumn();
+            this.nameColumn = new System.Windows.Forms.DataGridViewTextBoxColumn();
+            this.imageColumn = new W7CallerID.PictureColumn();
+            this.dateColumn = new System.Windows.Forms.DataGridViewTextBoxColumn();
+            this.lineColumn = new System.Windows.Forms.DataGridViewTextBoxColumn();
             this.phone = new System.Windows.Forms.TextBox();
             this.label1 = new System.Windows.Forms.Label();
             this.label2 = new System.Windows.Forms.Label();
@@ -288,8 +293,10 @@ namespace W7CallerID
             dataGridViewCellStyle1.BackColor = System.Drawing.Color.Aqua;
             this.logGrid.AlternatingRowsDefaultCellStyle = dataGridViewCellStyle1;
             this.logGrid.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
+            this.logGrid.AutoGenerateColumns = false;
             this.logGrid.BackgroundColor = System.Drawing.SystemColors.Window;
             this.logGrid.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.AutoSize;
+            this.logGrid.Columns.AddRange(new DataGridViewColumn[] { this.phoneColumn, this.nameColumn, this.imageColumn, this.dateColumn, this.lineColumn });
             this.logGrid.Location = new System.Drawing.Point(0, 51);
             this.logGrid.Name = "logGrid";
             this.logGrid.ReadOnly = true;
@@ -297,6 +304,36 @@ namespace W7CallerID
             this.logGrid.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
             this.logGrid.Size = new System.Drawing.Size(441, 349);
             this.logGrid.TabIndex = 0;
+            // 
+            // phoneColumn
+            // 
+            this.phoneColumn.DataPropertyName = "Phone";
+            this.phoneColumn.HeaderText = "Phone";
+            this.phoneColumn.Name = "phoneColumn";
+            // 
+            // nameColumn
+            // 
+            this.nameColumn.DataPropertyName = "Name";
+            this.nameColumn.HeaderText = "Name";
+            this.nameColumn.Name = "nameColumn";
+            // 
+            // imageColumn
+            // 
+            this.imageColumn.DataPropertyName = "Image";
+            this.imageColumn.HeaderText = "Image";
+            this.imageColumn.Name = "imageColumn";
+            // 
+            // dateColumn
+            // 
+            this.dateColumn.DataPropertyName = "Date";
+            this.dateColumn.HeaderText = "Date";
+            this.dateColumn.Name = "dateColumn";
+            // 
+            // lineColumn
+            // 
+            this.lineColumn.DataPropertyName = "Line";
+            this.lineColumn.HeaderText = "Line";
+            this.lineColumn.Name = "lineColumn";
             // 
             // phone
             // 
@@ -379,6 +416,11 @@ namespace W7CallerID
         #region Windows Forms Designer generated code
         private System.ComponentModel.IContainer components = null;
         DataGridView logGrid;
+        DataGridViewTextBoxColumn phoneColumn;
+        DataGridViewTextBoxColumn nameColumn;
+        PictureColumn imageColumn;
+        DataGridViewTextBoxColumn dateColumn;
+        DataGridViewTextBoxColumn lineColumn;
         TextBox phone;
         Label label1;
         Label label2;

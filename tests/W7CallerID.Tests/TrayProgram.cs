@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.ServiceModel;
+using System.Windows.Forms;
 using NLog;
 using NLog.Targets;
 using Utilities;
@@ -44,10 +45,14 @@ namespace W7CallerID.Tests
         {
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
             File.Copy("W7CallerID.md", "W7CallerID.sdf", true);
+            System.Windows.Forms.Application.ThreadException += (sender, e) => WindowFailures.Add(e.Exception);
             return new W7CallerIDServer();
         });
 
         public static W7CallerIDServer Server => server.Value;
+
+        /// <summary>What the windows threw while handling their messages (painting among them).</summary>
+        public static readonly List<Exception> WindowFailures = new List<Exception>();
 
         /// <summary>The program's data folder, named as it names it.</summary>
         public static string DataFolder => Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\W7CallerID";
@@ -91,16 +96,20 @@ namespace W7CallerID.Tests
             }
         }
 
-        public static object Field(object target, string name)
-        {
-            Type type = target as Type ?? target.GetType();
-            return type.GetField(name, All).GetValue(target is Type ? null : target);
-        }
+        public static object Field(object target, string name) => FieldInfo(target, name).GetValue(target is Type ? null : target);
 
-        public static void SetField(object target, string name, object value)
+        public static void SetField(object target, string name, object value) => FieldInfo(target, name).SetValue(target is Type ? null : target, value);
+
+        private static FieldInfo FieldInfo(object target, string name)
         {
-            Type type = target as Type ?? target.GetType();
-            type.GetField(name, All).SetValue(target is Type ? null : target, value);
+            for (Type type = target as Type ?? target.GetType(); ; type = type.BaseType)
+            {
+                FieldInfo field = type.GetField(name, All);
+                if (field != null)
+                {
+                    return field;
+                }
+            }
         }
 
         public static T Client<T>(string address)
@@ -114,6 +123,79 @@ namespace W7CallerID.Tests
 
         /// <summary>The messages the program has logged so far.</summary>
         public static IList<string> Logged => LogManager.Configuration.FindTargetByName<MemoryTarget>("memory").Logs;
+
+        /// <summary>Clicks the tray menu's item of that text.</summary>
+        public static void ClickMenu(string text)
+        {
+            ((NotifyIcon)Field(Server, "notifyIcon1")).ContextMenu.MenuItems.Cast<MenuItem>().Single(m => m.Text == text).PerformClick();
+        }
+
+        /// <summary>
+        /// Calls what opens a modal window; each window of this thread that shows then goes to the
+        /// next handler, posted to its loop so that windows it opens get theirs, and is closed
+        /// after it unless the handler closed it.
+        /// Rethrows what a handler threw.
+        /// </summary>
+        public static void Modal(Action open, params Action<Form>[] handlers)
+        {
+            var seen = new HashSet<Form>(System.Windows.Forms.Application.OpenForms.Cast<Form>());
+            Exception failure = null;
+            int next = 0;
+            DateTime end = DateTime.Now.AddSeconds(30);
+            using (var timer = new Timer { Interval = 100 })
+            {
+                timer.Tick += (sender, e) =>
+                {
+                    Form form = System.Windows.Forms.Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && !f.InvokeRequired && !seen.Contains(f));
+                    if (DateTime.Now > end && form != null)
+                    {
+                        failure = failure ?? new TimeoutException(form.GetType().Name + " was left open: " + (form.GetType().Name == "MessageBoxForm" ? Field(form, "msgbox_text") : form.Text));
+                        form.Close();
+                        return;
+                    }
+                    if (form == null || next == handlers.Length)
+                    {
+                        return;
+                    }
+                    seen.Add(form);
+                    Action<Form> handler = handlers[next++];
+                    form.BeginInvoke((Action)(() =>
+                    {
+                        try
+                        {
+                            handler(form);
+                        }
+                        catch (Exception ex)
+                        {
+                            failure = failure ?? ex;
+                        }
+                        if (!form.IsDisposed && form.Visible)
+                        {
+                            form.Close();
+                        }
+                    }));
+                };
+                timer.Start();
+                open();
+            }
+            failure = failure ?? WindowFailures.FirstOrDefault();
+            WindowFailures.Clear();
+            if (failure != null)
+            {
+                ExceptionDispatchInfo.Capture(failure).Throw();
+            }
+            Assert.Equal(handlers.Length, next);
+        }
+
+        /// <summary>A handler that answers a message box and keeps its text.</summary>
+        public static Action<Form> Answer(DialogResult answer, List<string> texts = null)
+        {
+            return box =>
+            {
+                texts?.Add((string)Field(box, "msgbox_text"));
+                box.DialogResult = answer;
+            };
+        }
 
         public static string LoggedText => string.Join("\n", Logged);
 
