@@ -53,6 +53,9 @@ namespace W7CallerID
         private TextBox googleUserTextBox;
         private Button googleImportButton;
         private DataGridView receiversGrid;
+        private DataGridViewTextBoxColumn receiverNameColumn;
+        private DataGridViewTextBoxColumn receiverPortColumn;
+        private DataGridViewCheckBoxColumn receiverActiveColumn;
         private GroupBox googleGroupBox;
         private GroupBox outlookGroupBox;
         private TabPage bluetoothTabPage;
@@ -122,6 +125,9 @@ namespace W7CallerID
             this.terminalTextBox = new TextBox();
             this.receiversTabPage = new TabPage();
             this.receiversGrid = new DataGridView();
+            this.receiverNameColumn = new DataGridViewTextBoxColumn();
+            this.receiverPortColumn = new DataGridViewTextBoxColumn();
+            this.receiverActiveColumn = new DataGridViewCheckBoxColumn();
             this.receiversHintLabel = new Label();
             this.emailsTabPage = new TabPage();
             this.emailsGrid = new DataGridView();
@@ -391,11 +397,34 @@ namespace W7CallerID
             // 
             // receiversGrid
             // 
+            this.receiversGrid.AutoGenerateColumns = false;
             this.receiversGrid.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.AutoSize;
+            this.receiversGrid.Columns.AddRange(new DataGridViewColumn[] {
+                this.receiverNameColumn,
+                this.receiverPortColumn,
+                this.receiverActiveColumn});
             this.receiversGrid.Location = new Point(3, 45);
             this.receiversGrid.Name = StringResources.StringTable.GetString(3336);
             this.receiversGrid.Size = new Size(408, 207);
             this.receiversGrid.TabIndex = 15;
+            // 
+            // receiverNameColumn
+            // 
+            this.receiverNameColumn.DataPropertyName = "name";
+            this.receiverNameColumn.HeaderText = "name";
+            this.receiverNameColumn.Name = "receiverNameColumn";
+            // 
+            // receiverPortColumn
+            // 
+            this.receiverPortColumn.DataPropertyName = "port";
+            this.receiverPortColumn.HeaderText = "port";
+            this.receiverPortColumn.Name = "receiverPortColumn";
+            // 
+            // receiverActiveColumn
+            // 
+            this.receiverActiveColumn.DataPropertyName = "IsActive";
+            this.receiverActiveColumn.HeaderText = "IsActive";
+            this.receiverActiveColumn.Name = "receiverActiveColumn";
             // 
             // receiversHintLabel
             // 
