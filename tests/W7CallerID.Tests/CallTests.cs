@@ -24,6 +24,7 @@ namespace W7CallerID.Tests
 
         public void Dispose()
         {
+            WaitForPopupsToClose();
             ClearData();
             Call(Server, "ConnectModems");
         }
@@ -36,6 +37,7 @@ namespace W7CallerID.Tests
             {
                 phone.Ring("912345678");
                 Assert.True(Eventually(() => LineOfCallFrom(7) == "Phone 1"), LoggedText);
+                WaitForPopupsToClose();
 
                 phone.Ring("934567890");
                 Assert.True(Eventually(() => Database().logs.Any(l => l.caller.caller_number == "934567890")), LoggedText);

@@ -95,19 +95,10 @@ namespace W7CallerID.Tests
             var binding = new NetTcpBinding(SecurityMode.None) { MaxReceivedMessageSize = 1000000 };
             binding.ReaderQuotas.MaxArrayLength = 1000000;
             host.AddServiceEndpoint(typeof(IService), binding, "net.tcp://localhost:" + port);
-            OnItsOwnThread(host.Open);
+            TrayProgram.OnItsOwnThread(host.Open);
         }
 
-        /// <summary>
-        /// Mono's ServiceHost leaves a transaction scope on the thread that opens it, completed when
-        /// it closes; a throwaway thread keeps it off the tests' thread.
-        /// </summary>
-        private static void OnItsOwnThread(Action action)
-        {
-            var thread = new Thread(() => action());
-            thread.Start();
-            thread.Join();
-        }
+
 
         public List<CallerID> Calls { get; } = new List<CallerID>();
 
@@ -123,7 +114,7 @@ namespace W7CallerID.Tests
         {
         }
 
-        public void Dispose() => OnItsOwnThread(host.Close);
+        public void Dispose() => TrayProgram.OnItsOwnThread(host.Close);
     }
 
     /// <summary>

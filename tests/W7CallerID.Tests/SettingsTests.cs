@@ -31,6 +31,8 @@ namespace W7CallerID.Tests
         public void Dispose()
         {
             ClearData();
+            Sql("W7CallerID.sdf", "UPDATE settings SET hash = @p0", "5");
+            SetField(typeof(W7CallerIDServer), "callDurationStatic", 5);
             Call(Server, "ConnectModems");
         }
 

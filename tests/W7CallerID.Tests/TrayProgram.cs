@@ -119,6 +119,17 @@ namespace W7CallerID.Tests
             return new ChannelFactory<T>(binding, address).CreateChannel();
         }
 
+        /// <summary>
+        /// Mono's ServiceHost leaves a transaction scope on the thread that opens it, completed when
+        /// it closes; a throwaway thread keeps it off the tests' thread.
+        /// </summary>
+        public static void OnItsOwnThread(Action action)
+        {
+            var thread = new System.Threading.Thread(() => action());
+            thread.Start();
+            thread.Join();
+        }
+
         public static IService LogService() => Client<IService>("net.tcp://localhost:8887/CallerID");
 
         /// <summary>The messages the program has logged so far.</summary>
@@ -198,6 +209,15 @@ namespace W7CallerID.Tests
         }
 
         public static string LoggedText => string.Join("\n", Logged);
+
+        /// <summary>
+        /// Waits until the call popups have closed (after the call duration): Mono closes a modal
+        /// popup only while no other thread's modal popup shows above it.
+        /// </summary>
+        public static void WaitForPopupsToClose()
+        {
+            Assert.True(Eventually(() => !System.Windows.Forms.Application.OpenForms.OfType<ShowCaller>().Any()));
+        }
 
         /// <summary>Waits up to the timeout for the condition.</summary>
         public static bool Eventually(Func<bool> condition, int seconds = 20)
