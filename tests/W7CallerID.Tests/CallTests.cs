@@ -195,17 +195,8 @@ namespace W7CallerID.Tests
 
         internal static void AddCaller(int id, string number, string name, Color color, bool blocked)
         {
-            var picture = new MemoryStream();
-            using (var bitmap = new Bitmap(50, 50))
-            {
-                using (Graphics g = Graphics.FromImage(bitmap))
-                {
-                    g.Clear(color);
-                }
-                bitmap.Save(picture, ImageFormat.Jpeg);
-            }
             var db = Database();
-            db.callers.AddObject(new caller { caller_id = id, caller_number = number, caller_name = name, caller_image = picture.ToArray(), caller_blocked = blocked });
+            db.callers.AddObject(new caller { caller_id = id, caller_number = number, caller_name = name, caller_image = Jpeg(color), caller_blocked = blocked });
             db.SaveChanges();
         }
 

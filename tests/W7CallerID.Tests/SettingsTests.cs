@@ -186,7 +186,7 @@ namespace W7CallerID.Tests
             var db = Database();
             db.callers.AddObject(new caller { caller_id = 31, caller_number = "913000031", caller_name = "Hugo" });
             db.SaveChanges();
-            byte[] red = Picture(Color.Red);
+            byte[] red = Jpeg(Color.Red);
             using (var settings = new Settings())
             {
                 Call(settings, "SaveCaller", new caller { caller_number = "913000030", caller_name = "Gil Vaz", caller_image = red });
@@ -213,25 +213,9 @@ namespace W7CallerID.Tests
             }
         }
 
-        private static byte[] Picture(Color color)
-        {
-            var stream = new MemoryStream();
-            using (var bitmap = new Bitmap(20, 20))
-            {
-                using (Graphics g = Graphics.FromImage(bitmap))
-                {
-                    g.Clear(color);
-                }
-                bitmap.Save(stream, ImageFormat.Jpeg);
-            }
-            return stream.ToArray();
-        }
-
         private static DataGridViewCellValidatingEventArgs Validating(int column, int row, object value)
         {
             return (DataGridViewCellValidatingEventArgs)Activator.CreateInstance(typeof(DataGridViewCellValidatingEventArgs), BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, null, new[] { column, row, value }, null);
         }
-
-        private static T Control<T>(Form form, string name) => (T)Field(form, name);
     }
 }

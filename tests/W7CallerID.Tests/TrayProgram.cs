@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlServerCe;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -134,6 +136,23 @@ namespace W7CallerID.Tests
 
         /// <summary>The messages the program has logged so far.</summary>
         public static IList<string> Logged => LogManager.Configuration.FindTargetByName<MemoryTarget>("memory").Logs;
+
+        public static T Control<T>(Form form, string name) => (T)Field(form, name);
+
+        /// <summary>A JPEG picture of one color.</summary>
+        public static byte[] Jpeg(Color color)
+        {
+            var picture = new MemoryStream();
+            using (var bitmap = new Bitmap(50, 50))
+            {
+                using (Graphics g = Graphics.FromImage(bitmap))
+                {
+                    g.Clear(color);
+                }
+                bitmap.Save(picture, ImageFormat.Jpeg);
+            }
+            return picture.ToArray();
+        }
 
         /// <summary>Clicks the tray menu's item of that text.</summary>
         public static void ClickMenu(string text)

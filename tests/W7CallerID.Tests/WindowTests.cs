@@ -209,8 +209,6 @@ namespace W7CallerID.Tests
             ((Button)Field(files, "openSaveButton")).PerformClick();
         }
 
-        private static T Control<T>(Form form, string name) => (T)Field(form, name);
-
         private static IEnumerable<object> Column(DataGridView grid, int index) => grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[index].Value).ToList();
 
         private static void AddCaller(int id, string number, string name, byte[] picture)
