@@ -32,7 +32,7 @@ namespace W7CallerID.Tests
         [Fact]
         public void BluetoothCallIsLoggedOnTheModemsLine_AnUnknownCallerIsAddedFirst()
         {
-            AddCaller(7, "912345678", "Ana", Color.Red, false);
+            AddCaller(7, "912345678", "Ana", Jpeg(Color.Red));
             using (PlayedPhone phone = Connect("00:11:22:33:44:01", 47101))
             {
                 phone.Ring("912345678");
@@ -49,7 +49,7 @@ namespace W7CallerID.Tests
         [Fact]
         public void PopupShowsTheCallerAndItsHangUpHangsUp()
         {
-            AddCaller(8, "912000008", "Bruno", Color.Red, false);
+            AddCaller(8, "912000008", "Bruno", Jpeg(Color.Red));
             using (PlayedPhone phone = Connect("00:11:22:33:44:02", 47102))
             {
                 phone.Ring("912000008");
@@ -68,7 +68,7 @@ namespace W7CallerID.Tests
         [Fact]
         public void BlockedCallerIsHungUpOnTheBluetoothLink()
         {
-            AddCaller(9, "912000009", "Blocked", Color.Blue, true);
+            AddCaller(9, "912000009", "Blocked", Jpeg(Color.Blue), true);
             using (PlayedPhone phone = Connect("00:11:22:33:44:03", 47103))
             {
                 phone.Ring("912000009");
@@ -108,7 +108,7 @@ namespace W7CallerID.Tests
             db.receivers.AddObject(new receiver { name = "http://localhost:47202/(WEB)?tel=*TEL*&line=*NUM*&name=*NOME*&dur=*DUR*&picture=*IMAGEM*", port = 8000, IsActive = true });
             db.receivers.AddObject(new receiver { name = "*TEL* \"*NOME*\" *DUR* (Speak)", port = 8000, IsActive = true });
             db.SaveChanges();
-            AddCaller(10, "912000010", "Carla", Color.Red, false);
+            AddCaller(10, "912000010", "Carla", Jpeg(Color.Red));
             var web = new HttpListener();
             web.Prefixes.Add("http://localhost:47202/");
             web.Start();
@@ -144,7 +144,7 @@ namespace W7CallerID.Tests
             db.emails.AddObject(new email { smtp = "localhost", port = 47203, from = "w7@localhost", to = "one@localhost", password = "secret" });
             db.emails.AddObject(new email { smtp = "localhost", port = 47203, from = "w7@localhost", to = "two@localhost", password = "secret" });
             db.SaveChanges();
-            AddCaller(11, "912000011", "Duarte", Color.Red, false);
+            AddCaller(11, "912000011", "Duarte", Jpeg(Color.Red));
             using (var smtp = new SmtpListener(47203))
             using (PlayedPhone phone = Connect("00:11:22:33:44:05", 47105))
             {
@@ -192,13 +192,6 @@ namespace W7CallerID.Tests
         private static string Text(Form form, string label) => (string)form.Invoke((Func<string>)(() => ((Label)Field(form, label)).Text));
 
         private static string LineOfCallFrom(int callerId) => Database().logs.Where(l => l.caller_id == callerId).Select(l => l.line).FirstOrDefault();
-
-        internal static void AddCaller(int id, string number, string name, Color color, bool blocked)
-        {
-            var db = Database();
-            db.callers.AddObject(new caller { caller_id = id, caller_number = number, caller_name = name, caller_image = Jpeg(color), caller_blocked = blocked });
-            db.SaveChanges();
-        }
 
         /// <summary>Saves an active Bluetooth modem for that phone and reconnects the modems.</summary>
         private static PlayedPhone Connect(string address, int port)

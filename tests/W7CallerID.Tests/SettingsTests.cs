@@ -145,7 +145,7 @@ namespace W7CallerID.Tests
         [Fact]
         public void GoogleImportAddsACallerPerNumberWithItsPictureAndRenamesKnownOnes_AMissingUserIsRefused()
         {
-            CallTests.AddCaller(23, "913000023", "Filipe", Color.Blue, false);
+            AddCaller(23, "913000023", "Filipe", Jpeg(Color.Blue));
             using (var picture = new Bitmap(300, 200))
             {
                 using (Graphics g = Graphics.FromImage(picture))
@@ -182,7 +182,7 @@ namespace W7CallerID.Tests
         [Fact]
         public void SaveCallerAddsANewNumberAndRenamesAKnownOneGivingItAPictureOnlyWhenItHasNone()
         {
-            CallTests.AddCaller(30, "913000030", "Gil", Color.Blue, false);
+            AddCaller(30, "913000030", "Gil", Jpeg(Color.Blue));
             var db = Database();
             db.callers.AddObject(new caller { caller_id = 31, caller_number = "913000031", caller_name = "Hugo" });
             db.SaveChanges();

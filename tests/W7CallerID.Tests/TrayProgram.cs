@@ -139,6 +139,13 @@ namespace W7CallerID.Tests
 
         public static T Control<T>(Form form, string name) => (T)Field(form, name);
 
+        public static void AddCaller(int id, string number, string name, byte[] picture, bool blocked = false)
+        {
+            var db = Database();
+            db.callers.AddObject(new caller { caller_id = id, caller_number = number, caller_name = name, caller_image = picture, caller_blocked = blocked });
+            db.SaveChanges();
+        }
+
         /// <summary>A JPEG picture of one color.</summary>
         public static byte[] Jpeg(Color color)
         {

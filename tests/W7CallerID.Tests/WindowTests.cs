@@ -24,7 +24,7 @@ namespace W7CallerID.Tests
         [Fact]
         public void LogsListsFiltersTogglesPicturesOpensContactsAndDeletesAll()
         {
-            CallTests.AddCaller(1, "912345678", "Ana", Color.Red, false);
+            AddCaller(1, "912345678", "Ana", Jpeg(Color.Red));
             AddCaller(2, "934567890", "Bruno", null);
             AddLog(1, 1, DateTime.Now.AddDays(-3));
             AddLog(2, 2, DateTime.Now.AddMinutes(-1));
@@ -69,7 +69,7 @@ namespace W7CallerID.Tests
         [Fact]
         public void ContactsListsSortsEditsAddsPicturesAndDeletes()
         {
-            CallTests.AddCaller(1, "912345678", "Carlos", Color.Red, false);
+            AddCaller(1, "912345678", "Carlos", Jpeg(Color.Red));
             AddCaller(2, "934567890", "Ana", null);
             AddCaller(3, "912000000", "Bruno", null);
             AddLog(1, 1, DateTime.Now);
@@ -210,13 +210,6 @@ namespace W7CallerID.Tests
         }
 
         private static IEnumerable<object> Column(DataGridView grid, int index) => grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells[index].Value).ToList();
-
-        private static void AddCaller(int id, string number, string name, byte[] picture)
-        {
-            var db = Database();
-            db.callers.AddObject(new caller { caller_id = id, caller_number = number, caller_name = name, caller_image = picture });
-            db.SaveChanges();
-        }
 
         private static void AddLog(int id, int callerId, DateTime time)
         {
