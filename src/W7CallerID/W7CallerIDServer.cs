@@ -375,7 +375,7 @@ namespace W7CallerID
                 if (_SerialData[CorrectModem].Contains("NMBR ="))
                 {
                     test = _SerialData[CorrectModem].Replace("NMBR=NONE", "");
-                    num = test.Substring(test.IndexOf("NMBR") + 4, test.IndexOf("\n", test.IndexOf("NMBR")) - test.IndexOf("NMBR") - 4);
+                    num = test.Substring(test.IndexOf("NMBR") + 7, test.IndexOf("\n", test.IndexOf("NMBR")) - test.IndexOf("NMBR") - 7);
                     num = num.Trim();
                     num = NormalizeNumber(num);
                 }
@@ -383,7 +383,7 @@ namespace W7CallerID
                 if (_SerialData[CorrectModem].Contains("NAME ="))
                 {
                     test = _SerialData[CorrectModem].Replace("NAME=NOT DELIVERED", "");
-                    num = test.Substring(test.IndexOf("NAME") + 5, test.IndexOf("\n", test.IndexOf("NAME")) - test.IndexOf("NAME") - 5);
+                    num = test.Substring(test.IndexOf("NAME") + 7, test.IndexOf("\n", test.IndexOf("NAME")) - test.IndexOf("NAME") - 7);
                     num = num.Trim();
                     num = NormalizeNumber(num);
                 }

@@ -89,6 +89,16 @@ namespace W7CallerID.Tests
         }
 
         [Fact]
+        public void SerialModemNumberWithoutCidLineIsLoggedAgainstTheKnownCaller()
+        {
+            AddCaller(12, "912345678", "Ana", Jpeg(Color.Red));
+            FakeSerialDevice modem = ConnectSerial("HUAWEI3", "Line C");
+            modem.Send("\r\nRING\r\n\r\nDATE = 1214\r\nTIME = 0930\r\nNMBR = 912345678\r\n");
+            Call(Server, "serialPort_DataReceived", SerialPorts[0], null);
+            Assert.True(Eventually(() => Database().logs.Any(l => l.caller_id == 12 && l.line == "Line C")), LoggedText);
+        }
+
+        [Fact]
         public void SerialModemHangUpWritesItsAtCommandsToItsPort()
         {
             FakeSerialDevice modem = ConnectSerial("HUAWEI2", "Line B");
