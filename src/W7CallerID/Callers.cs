@@ -172,6 +172,8 @@ namespace W7CallerID
                 txtPhoneType.Text = caller.caller_phonetype;
                 if(caller.caller_image != null)
                     picImage.Image = GetImage(caller.caller_image);
+                else
+                    picImage.Image = null;
             }
         }
         private void KeyPressed(object sender, KeyPressEventArgs e)
@@ -260,6 +262,7 @@ namespace W7CallerID
                     var imgCropped = new Bitmap(file);
                     int imgHeight = imgCropped.Height;
                     int imgWidth = imgCropped.Width;
+                    imgCropped.Dispose();
                     Point startPoint;
                     // Resize to 200px for smaller dimension
                     if(imgWidth > imgHeight)
@@ -285,9 +288,11 @@ namespace W7CallerID
                     // Crop to 200x200 square (from center)
                     Rectangle cropRect = new Rectangle(startPoint, new Size(200, 200));
                     Bitmap target = CropImage(bitmap, cropRect);
+                    img.Dispose();
+                    bitmap.Dispose();
                     picImage.Image = target;
                 }
-                catch (IOException ex)
+                catch (Exception ex)
                 {
                     logger.Error(ex.Message);
                 }
@@ -315,6 +320,7 @@ namespace W7CallerID
             // The source rectangle is the section, drawn at the origin, so the result holds only
             // that 200x200 region.
             g.DrawImage(source, 0, 0, section, GraphicsUnit.Pixel);
+            g.Dispose();
             return bitmap;
         }
 
@@ -330,6 +336,7 @@ namespace W7CallerID
             txtName.Text = string.Empty;
             txtNumber.Text = string.Empty;
             txtPhoneType.Text = string.Empty;
+            picImage.Image = null;
         }
         
         // Cadastra número de telefone se ele não existir na tabela de callers
@@ -355,6 +362,7 @@ namespace W7CallerID
                 w7Db.callers.AddObject(sqlceCaller);
                 w7Db.SaveChanges();
             }
+            w7Db.Dispose();
 
             return callerId;
         }

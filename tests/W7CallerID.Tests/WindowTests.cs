@@ -93,6 +93,9 @@ namespace W7CallerID.Tests
                 Control<TextBox>(contacts, "txtFilter").Text = "";
                 Call(contacts, "KeyPressed", null, new KeyPressEventArgs('\r'));
 
+                grid.CurrentCell = grid[1, 1];
+                Call(contacts, "GVClick", grid, new DataGridViewCellEventArgs(1, 1));
+                Assert.NotNull(Control<PictureBox>(contacts, "picImage").Image);
                 grid.CurrentCell = grid[1, 2];
                 Call(contacts, "GVClick", grid, new DataGridViewCellEventArgs(1, 2));
                 Assert.Equal("Ana", Control<TextBox>(contacts, "txtName").Text);
@@ -103,7 +106,7 @@ namespace W7CallerID.Tests
                 Control<CheckBox>(contacts, "cbBlock").Checked = true;
                 Call(contacts, "SaveCaller", null, EventArgs.Empty);
                 caller ana = Database().callers.Single(c => c.caller_id == 2);
-                Assert.Equal(new object[] { "Ana Sousa", "mobile", true }, new object[] { ana.caller_name, ana.caller_phonetype, ana.caller_blocked });
+                Assert.Equal(new object[] { "Ana Sousa", "mobile", true, null }, new object[] { ana.caller_name, ana.caller_phonetype, ana.caller_blocked, ana.caller_image });
 
                 Call(contacts, "AddButton", null, EventArgs.Empty);
                 Control<TextBox>(contacts, "txtName").Text = "Duarte";
@@ -115,6 +118,10 @@ namespace W7CallerID.Tests
                 Assert.Equal("912-345679", duarte.caller_number);
                 Assert.Equal(200, Image.FromStream(new MemoryStream(duarte.caller_image)).Width);
                 Assert.Contains("912-345679", Column(grid, 2));
+                Call(contacts, "AddButton", null, EventArgs.Empty);
+                Control<TextBox>(contacts, "txtNumber").Text = "(912)345680";
+                Call(contacts, "SaveCaller", null, EventArgs.Empty);
+                Assert.Null(Database().callers.Single(c => c.caller_number == "912-345680").caller_image);
 
                 grid.CurrentCell = grid[1, Column(grid, 2).ToList().IndexOf("912345678")];
                 Call(contacts, "DeleteButton", null, EventArgs.Empty);
@@ -175,6 +182,20 @@ namespace W7CallerID.Tests
                 {
                     Assert.True(cropped.GetPixel(p.X, p.Y).R > 200 && cropped.GetPixel(p.X, p.Y).B < 60);
                 }
+            }
+        }
+
+        [Fact]
+        public void AFileThatIsNoPictureLeavesThePictureEmpty()
+        {
+            string file = Path.Combine(DataHome, "text.picture");
+            Directory.CreateDirectory(DataHome);
+            File.WriteAllText(file, "no picture");
+            using (var contacts = new Callers(""))
+            {
+                var files = (OpenFileDialog)Field(contacts, "openImage");
+                Modal(() => Call(contacts, "AddPicture", null, EventArgs.Empty), dialog => ChooseFile(files, file));
+                Assert.Null(Control<PictureBox>(contacts, "picImage").Image);
             }
         }
 
