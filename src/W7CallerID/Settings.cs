@@ -759,6 +759,7 @@ namespace W7CallerID
             {
                 InTheHand.Net.Sockets.BluetoothClient client = new InTheHand.Net.Sockets.BluetoothClient();
                 InTheHand.Net.Sockets.BluetoothDeviceInfo[] devices = client.DiscoverDevices();
+                client.Close();
                 int row = 0;
                 foreach (InTheHand.Net.Sockets.BluetoothDeviceInfo device in devices)
                 {
@@ -895,6 +896,7 @@ namespace W7CallerID
             try
             {
                 serialPort.PortName = modemsGrid.Rows[rowIndex].Cells[1].Value.ToString();
+                portName = serialPort.PortName;
                 serialPort.BaudRate = 115200;
                 serialPort.Parity = Parity.None;
                 serialPort.DataBits = 8;
@@ -916,7 +918,8 @@ namespace W7CallerID
         }
 
         /// <summary>
-        /// Runs on a serial-port worker thread, so the box is only touched inside Invoke.
+        /// Runs on a serial-port worker thread, so the box is only touched inside BeginInvoke, which
+        /// does not wait for the window's thread: closing the port there waits for this thread.
         /// </summary>
         private void serialPort_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
@@ -925,7 +928,7 @@ namespace W7CallerID
                 string receivedText = serialPort.ReadExisting();
                 if (terminalTextBox.InvokeRequired)
                 {
-                    terminalTextBox.Invoke((MethodInvoker)delegate
+                    terminalTextBox.BeginInvoke((MethodInvoker)delegate
                     {
                         terminalTextBox.Text = terminalTextBox.Text + receivedText;
                         // Stores the whole box text, not just the new chunk, because the Enter
@@ -1092,12 +1095,12 @@ namespace W7CallerID
                 }
             }
 
-            // Whatever column is edited, its new text is compared to column 0 of every other row,
-            // so no two rows share that first value.
+            // A first-column edit is compared to column 0 of every other row, so no two rows share
+            // that first value.
             int rowIndex = 0;
             foreach (DataGridViewRow row in receiversGrid.Rows)
             {
-                if (row.Cells[0].Value != null && row.Cells[0].Value.ToString() == e.FormattedValue.ToString() && e.RowIndex != rowIndex)
+                if (e.ColumnIndex == 0 && row.Cells[0].Value != null && row.Cells[0].Value.ToString() == e.FormattedValue.ToString() && e.RowIndex != rowIndex)
                 {
                     e.Cancel = true;
                     receiversGrid.Rows[e.RowIndex].ErrorText = StringResources.StringTable.GetString(5872);
@@ -1337,7 +1340,7 @@ namespace W7CallerID
                     {
                         try
                         {
-                            path = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + StringResources.StringTable.GetString(6434) + contact.FullName + StringResources.StringTable.GetString(6462);
+                            path = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + StringResources.StringTable.GetString(6434) + Path.GetFileName(contact.FullName) + StringResources.StringTable.GetString(6462);
                             attachment.SaveAsFile(path);
                             picture = LoadSquareThumbnail(path);
                         }
@@ -1470,6 +1473,7 @@ namespace W7CallerID
                 newCaller.caller_id = ExtensionMethods.NextId<caller, int>(context.callers, c => c.caller_id);
                 context.callers.AddObject(newCaller);
                 context.SaveChanges();
+                context.Dispose();
                 return;
             }
 
@@ -1485,6 +1489,7 @@ namespace W7CallerID
                 existing.caller_image = newCaller.caller_image;
             }
             context.SaveChanges();
+            context.Dispose();
         }
     }
 }

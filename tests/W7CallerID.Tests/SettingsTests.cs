@@ -131,10 +131,11 @@ namespace W7CallerID.Tests
                 Assert.Equal("ATI\r\n", modem.Written);
 
                 modem.Send("\r\nOK\r\n");
-                var reader = new Thread(() => Call(settings, "serialPort_DataReceived", port, null));
+                var reader = new Thread(() => Call(settings, "serialPort_DataReceived", port, null)) { IsBackground = true };
                 reader.Start();
-                Assert.True(Eventually(() => { System.Windows.Forms.Application.DoEvents(); return !reader.IsAlive; }));
-                Assert.Equal("ATI\r\nOK\r\n", terminal.Text);
+                // The reader ends while the window's thread waits for it, as closing the port waits.
+                Assert.True(reader.Join(5000));
+                Assert.True(Eventually(() => { System.Windows.Forms.Application.DoEvents(); return terminal.Text == "ATI\r\nOK\r\n"; }), terminal.Text);
 
                 Call(settings, "disconnectButton_Click", null, EventArgs.Empty);
                 Assert.False(port.IsOpen);
