@@ -247,6 +247,7 @@ namespace W7CallerID
 
                 //Save changes
                 db.SaveChanges();
+                db.Dispose();
 
                 // Rebinding shows the emptied list.
                 bindGridData();

@@ -49,6 +49,7 @@ namespace W7CallerID
         private static bool hasError = false;
         private static bool[] blackList = new bool[10];
         private static bool[] hangUp = new bool[15];
+        private static Dictionary<int, BluetoothClient> bluetoothClients = new Dictionary<int, BluetoothClient>();
         private static List<DateTime> lastTime= new List<DateTime>();
         private static bool Debug = false;
         private static int callDurationStatic = 5;
@@ -383,9 +384,8 @@ namespace W7CallerID
                 if (_SerialData[CorrectModem].Contains("NAME ="))
                 {
                     test = _SerialData[CorrectModem].Replace("NAME=NOT DELIVERED", "");
-                    num = test.Substring(test.IndexOf("NAME") + 7, test.IndexOf("\n", test.IndexOf("NAME")) - test.IndexOf("NAME") - 7);
-                    num = num.Trim();
-                    num = NormalizeNumber(num);
+                    caller = test.Substring(test.IndexOf("NAME") + 7, test.IndexOf("\n", test.IndexOf("NAME")) - test.IndexOf("NAME") - 7);
+                    caller = caller.Trim();
                 }
                 
                 if (_SerialData[CorrectModem].Contains("CID"))
@@ -434,6 +434,7 @@ namespace W7CallerID
                         Size size = new Size(200, 200);
                         Image noname = Image.FromFile(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\W7CallerID\noname.jpg");
                         cid.Image = new Bitmap(noname, size);
+                        noname.Dispose();
                     }
 
 
@@ -573,6 +574,7 @@ namespace W7CallerID
                 WcfService.IService proxy = factory.CreateChannel();
                 proxy.Call(c);
                 ((ICommunicationObject)proxy).Close();
+                factory.Close();
             }
             catch (Exception e)
             {
@@ -931,13 +933,14 @@ namespace W7CallerID
                     c.Image.Save(path, System.Drawing.Imaging.ImageFormat.Jpeg);
                 }
 
-                uri = uri.Replace(@"*TEL*", c.Number);
-                uri = uri.Replace(@"*NUM*", c.Line);
-                uri = uri.Replace(@"*NOME*", c.Name);
+                uri = uri.Replace(@"*TEL*", System.Uri.EscapeDataString(c.Number));
+                uri = uri.Replace(@"*NUM*", System.Uri.EscapeDataString(c.Line));
+                uri = uri.Replace(@"*NOME*", System.Uri.EscapeDataString(c.Name ?? ""));
                 uri = uri.Replace(@"*DUR*", (c.Duration * 1000).ToString());
                 uri = uri.Replace(@"*IMAGEM*", "http://localhost/" + Environment.MachineName + "/" + pathname);
                 System.Net.WebRequest req = System.Net.WebRequest.Create(uri);
                 System.Net.WebResponse resp = req.GetResponse();
+                resp.Close();
             }
             catch (Exception ex)
             {
@@ -956,14 +959,17 @@ namespace W7CallerID
 
         private void ListenBluetooth(string portNumber, string ModemName, int ModemID)
         {
+            // ConnectModems closes this listener's client and starts new listeners in its place.
+            Dictionary<int, BluetoothClient> clients = bluetoothClients;
             try
             {
-                while (exitProgram)
+                while (exitProgram && clients == bluetoothClients)
                 {
                     var ipAddress = BluetoothAddress.Parse(portNumber);
                     var service = BluetoothService.Handsfree;
                     var ep = new BluetoothEndPoint(ipAddress, service);
                     BluetoothClient cli = new BluetoothClient();
+                    lock (clients) clients[ModemID] = cli;
                     try
                     {
                         cli.Connect(ep);
@@ -997,7 +1003,7 @@ namespace W7CallerID
                         bool modemInit = false;
                         int tempblockDuration = 10;
 
-                        while (exitProgram)
+                        while (exitProgram && clients == bluetoothClients)
                         {
                             try
                             {
@@ -1015,7 +1021,7 @@ namespace W7CallerID
                             if (!(bytes > 0))
                                 break;
 
-                            responseData = System.Text.Encoding.ASCII.GetString(readbuffer, 0, readbuffer.Length);
+                            responseData = System.Text.Encoding.ASCII.GetString(readbuffer, 0, bytes);
                             var cnn = HandleNumbers(responseData);
                             string caller = cnn;
                             if (cnn != string.Empty)
@@ -1051,6 +1057,7 @@ namespace W7CallerID
                                         Size size = new Size(200, 200);
                                         Image noname = Image.FromFile(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\W7CallerID\noname.jpg");
                                         cid.Image = new Bitmap(noname, size);
+                                        noname.Dispose();
                                     }
 
                                     WcfService.CallerID CallerLocal = new WcfService.CallerID();
@@ -1282,6 +1289,9 @@ namespace W7CallerID
             {
                 W7Content.Refresh(RefreshMode.StoreWins, W7Content.receivers);
                 ReceiverList.Clear();
+                Dictionary<int, BluetoothClient> oldClients = bluetoothClients;
+                bluetoothClients = new Dictionary<int, BluetoothClient>();
+                lock (oldClients) foreach (BluetoothClient client in oldClients.Values) client.Close();
 
                 foreach (receiver r in W7Content.receivers)
                 {
@@ -1296,6 +1306,7 @@ namespace W7CallerID
                     Modems.Clear();
                     W7Content.Refresh(RefreshMode.StoreWins, W7Content.modems);
                 }
+                foreach (SerialPort port in mySerialPort) port.Close();
                 mySerialPort = new List<SerialPort>();
                 int ModemIndex = 0;
 
@@ -1369,7 +1380,8 @@ namespace W7CallerID
                     Modems.Add(ms);
                     mySerialPort.Add(new System.IO.Ports.SerialPort());
                     mySerialPort[ModemIndex].PortName = modem.port;
-                    Thread threadc4 = new Thread(delegate() { ListenBluetooth(modem.port, modem.name, ModemIndex); });
+                    int modemId = ModemIndex;
+                    Thread threadc4 = new Thread(delegate() { ListenBluetooth(modem.port, modem.name, modemId); });
                     threadc4.Start();
                     System.Threading.Thread.Sleep(200);
                     ModemIndex++;

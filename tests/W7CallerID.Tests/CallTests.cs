@@ -43,6 +43,24 @@ namespace W7CallerID.Tests
                 Assert.True(Eventually(() => Database().logs.Any(l => l.caller.caller_number == "934567890")), LoggedText);
                 Assert.Equal("934567890", Database().callers.Single(c => c.caller_number == "934567890").caller_name);
                 Assert.Equal(1, Database().logs.Count(l => l.caller_id == 7));
+
+                // A short read after a longer one holding a call is no second call.
+                WaitForPopupsToClose();
+                phone.Send("\r\nRING\r\n\r\n+CLCC: 1,1,4,0,0,\"912345678\",129\r\n");
+                Assert.True(Eventually(() => Database().logs.Count(l => l.caller_id == 7) == 2), LoggedText);
+                int answers = Count(phone.Received, "AT\r");
+                phone.Send("\r\nOK\r\n");
+                Assert.True(Eventually(() => Count(phone.Received, "AT\r") > answers), LoggedText);
+                Assert.Equal(2, Database().logs.Count(l => l.caller_id == 7));
+
+                // Reconnecting, as saving the settings does, ends the old listener: the phone is
+                // connected anew and its calls come on the line's new name.
+                WaitForPopupsToClose();
+                Sql("W7CallerID.sdf", "UPDATE modems SET name = @p0", "Kitchen");
+                Call(Server, "ConnectModems");
+                Assert.True(Eventually(() => Count(phone.Received, "AT+CGMM") == 2), LoggedText);
+                phone.Ring("912345678");
+                Assert.True(Eventually(() => IsLoggedOn(7, "Kitchen")), LoggedText);
             }
         }
 
@@ -86,6 +104,11 @@ namespace W7CallerID.Tests
             Call(Server, "serialPort_DataReceived", SerialPorts[0], null);
             Assert.True(Eventually(() => Database().logs.Any(l => l.caller.caller_number == "912345678" && l.line == "Line A")), LoggedText);
             Assert.Contains("NMBR = 912345678", File.ReadAllText(DataFolder + @"\Logs" + @"\DebugLog" + "Line A" + ".txt"));
+
+            // Reconnecting, as saving the settings does, lets go of the old port.
+            SerialPort old = SerialPorts[0];
+            Call(Server, "ConnectModems");
+            Assert.False(old.IsOpen);
         }
 
         [Fact]
@@ -96,6 +119,13 @@ namespace W7CallerID.Tests
             modem.Send("\r\nRING\r\n\r\nDATE = 1214\r\nTIME = 0930\r\nNMBR = 912345678\r\n");
             Call(Server, "serialPort_DataReceived", SerialPorts[0], null);
             Assert.True(Eventually(() => Database().logs.Any(l => l.caller_id == 12 && l.line == "Line C")), LoggedText);
+
+            // A NAME = field names a new caller and leaves its number as it is.
+            WaitForPopupsToClose();
+            modem.Send("\r\nRING\r\n\r\nNMBR = 934567890\r\nNAME = Maria\r\n");
+            Call(Server, "serialPort_DataReceived", SerialPorts[0], null);
+            Assert.True(Eventually(() => Database().logs.Any(l => l.caller.caller_number == "934567890" && l.line == "Line C")), LoggedText);
+            Assert.Equal("Maria", Database().callers.Single(c => c.caller_number == "934567890").caller_name);
         }
 
         [Fact]
@@ -143,6 +173,17 @@ namespace W7CallerID.Tests
 
                 Assert.True(Eventually(() => File.Exists(PopupLog)), LoggedText);
                 Assert.Equal("912000010\tCarla\t5000\t(Speak)", File.ReadAllText(PopupLog).Trim());
+
+                // Each call's web request gets its answer, however many calls came before.
+                for (int call = 0; call < 2; call++)
+                {
+                    request = web.BeginGetContext(null, null);
+                    var send = new Thread(() => Call(Server, "uriCall", receiver.Calls[0], "http://localhost:47202/(WEB)"));
+                    send.Start();
+                    Assert.True(request.AsyncWaitHandle.WaitOne(20000), "web call " + (call + 2));
+                    web.EndGetContext(request).Response.Close();
+                    send.Join();
+                }
             }
             web.Stop();
         }
@@ -202,6 +243,10 @@ namespace W7CallerID.Tests
         private static string Text(Form form, string label) => (string)form.Invoke((Func<string>)(() => ((Label)Field(form, label)).Text));
 
         private static string LineOfCallFrom(int callerId) => Database().logs.Where(l => l.caller_id == callerId).Select(l => l.line).FirstOrDefault();
+
+        private static bool IsLoggedOn(int callerId, string line) => Database().logs.Any(l => l.caller_id == callerId && l.line == line);
+
+        private static int Count(string text, string part) => text.Split(new[] { part }, StringSplitOptions.None).Length - 1;
 
         /// <summary>Saves an active Bluetooth modem for that phone and reconnects the modems.</summary>
         private static PlayedPhone Connect(string address, int port)

@@ -14,8 +14,8 @@ using WcfService;
 namespace W7CallerID.Tests
 {
     /// <summary>
-    /// A phone on the Bluetooth stand-in's link: answers the program's first four AT commands with
-    /// OK, records what the program sends and sends what Send gives.
+    /// A phone on the Bluetooth stand-in's link: answers the program's first four AT commands on
+    /// each connection with OK, records what the program sends and sends what Send gives.
     /// </summary>
     public sealed class PlayedPhone : IDisposable
     {
@@ -58,16 +58,26 @@ namespace W7CallerID.Tests
         {
             try
             {
-                link = listener.AcceptTcpClient().GetStream();
-                var buffer = new byte[256];
-                int count;
-                while ((count = link.Read(buffer, 0, buffer.Length)) > 0)
+                while (true)
                 {
-                    lock (received) received.Append(Encoding.ASCII.GetString(buffer, 0, count));
-                    if (answered < 4)
+                    answered = 0;
+                    link = listener.AcceptTcpClient().GetStream();
+                    var buffer = new byte[256];
+                    int count;
+                    try
                     {
-                        link.Write(Encoding.ASCII.GetBytes("\r\nOK\r\n"), 0, 6);
-                        answered++;
+                        while ((count = link.Read(buffer, 0, buffer.Length)) > 0)
+                        {
+                            lock (received) received.Append(Encoding.ASCII.GetString(buffer, 0, count));
+                            if (answered < 4)
+                            {
+                                link.Write(Encoding.ASCII.GetBytes("\r\nOK\r\n"), 0, 6);
+                                answered++;
+                            }
+                        }
+                    }
+                    catch (IOException)
+                    {
                     }
                 }
             }

@@ -30,7 +30,7 @@ namespace W7CallerID.Tests
                 receiver.HangUp(0);
 
                 int logged = Logged.Count;
-                Call(Server, "SendToReceiver", new CallerID { Name = "Ana", Number = "912345678" }, "localhost", "8000");
+                OnItsOwnThread(() => Call(Server, "SendToReceiver", new CallerID { Name = "Ana", Number = "912345678" }, "localhost", "8000"));
                 Assert.DoesNotContain(Logged, message => message.StartsWith("SendToReceiver"));
             }
             finally
