@@ -60,7 +60,7 @@ namespace W7CallerID.Tests
                 Call(Server, "ConnectModems");
                 Assert.True(Eventually(() => Count(phone.Received, "AT+CGMM") == 2), LoggedText);
                 phone.Ring("912345678");
-                Assert.True(Eventually(() => IsLoggedOn(7, "Kitchen")), LoggedText);
+                Assert.True(Eventually(() => Database().logs.Any(l => l.caller_id == 7 && l.line == "Kitchen")), LoggedText);
             }
         }
 
@@ -243,8 +243,6 @@ namespace W7CallerID.Tests
         private static string Text(Form form, string label) => (string)form.Invoke((Func<string>)(() => ((Label)Field(form, label)).Text));
 
         private static string LineOfCallFrom(int callerId) => Database().logs.Where(l => l.caller_id == callerId).Select(l => l.line).FirstOrDefault();
-
-        private static bool IsLoggedOn(int callerId, string line) => Database().logs.Any(l => l.caller_id == callerId && l.line == line);
 
         private static int Count(string text, string part) => text.Split(new[] { part }, StringSplitOptions.None).Length - 1;
 
