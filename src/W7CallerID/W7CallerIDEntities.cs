@@ -31,9 +31,6 @@ namespace W7CallerID {
         }
 
         public ObjectSet<caller> callers {
-            // NoInlining together with NoOptimization keeps each accessor as its own unoptimized
-            // stack frame. The same pair is applied to every member in these files.
-            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
             get {
                 // The set is built on first access and then cached, so every later read on this
                 // context returns the same ObjectSet. The name passed must match the entity set
@@ -46,7 +43,6 @@ namespace W7CallerID {
         }
 
         public ObjectSet<log> logs {
-            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
             get {
                 if ((this._logs == null)) {
                     this._logs = this.CreateObjectSet<log>(@"logs");
@@ -56,7 +52,6 @@ namespace W7CallerID {
         }
         
         public ObjectSet<modem> modems {
-            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
             get {
                 if ((this._modems == null)) {
                     this._modems = this.CreateObjectSet<modem>(@"modems");
@@ -66,7 +61,6 @@ namespace W7CallerID {
         }
         
         public ObjectSet<receiver> receivers {
-            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
             get {
                 if ((this._receivers == null)) {
                     this._receivers = this.CreateObjectSet<receiver>(@"receivers");
@@ -76,7 +70,6 @@ namespace W7CallerID {
         }
         
         public ObjectSet<setting> settings {
-            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
             get {
                 if ((this._settings == null)) {
                     this._settings = this.CreateObjectSet<setting>(@"settings");
@@ -86,7 +79,6 @@ namespace W7CallerID {
         }
         
         public ObjectSet<email> emails {
-            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
             get {
                 if ((this._emails == null)) {
                     this._emails = this.CreateObjectSet<email>(@"emails");
@@ -95,36 +87,30 @@ namespace W7CallerID {
             }
         }
         
-        [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
         public void AddTocallers(caller caller) {
             // Marks the caller as Added; the row is inserted only on the next SaveChanges. The
             // string must match the "callers" set name used by the property above.
             base.AddObject("callers", caller);
         }
         
-        [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
         public void AddTologs(log log) {
             // Same pattern for the logs set. The entity set name is checked only at runtime, so a
             // typo here compiles fine.
             base.AddObject("logs", log);
         }
         
-        [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
         public void AddTomodems(modem modem) {
             base.AddObject("modems", modem);
         }
         
-        [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
         public void AddToreceivers(receiver receiver) {
             base.AddObject("receivers", receiver);
         }
         
-        [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
         public void AddTosettings(setting setting) {
             base.AddObject("settings", setting);
         }
         
-        [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
         public void AddToemails(email email) {
             base.AddObject("emails", email);
         }

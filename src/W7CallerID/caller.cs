@@ -26,7 +26,6 @@ namespace W7CallerID {
         
         private string _caller_phonetype;
 
-        [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
         public static caller Createcaller(int caller_id, string caller_number, bool caller_blocked) {
             caller caller = new caller();
             caller.caller_id = caller_id;
@@ -38,11 +37,9 @@ namespace W7CallerID {
         [DataMemberAttribute()]
         [EdmScalarPropertyAttribute(EntityKeyProperty=true, IsNullable=false)]
         public int caller_id {
-            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
             get {
                 return this._caller_id;
             }
-            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
             set {
                 // The key setter reports a change only when the value differs, so re-assigning the
                 // same id to an attached caller is harmless. Changing the key of a tracked entity
@@ -60,11 +57,9 @@ namespace W7CallerID {
         [DataMemberAttribute()]
         [EdmScalarPropertyAttribute(EntityKeyProperty=false, IsNullable=true)]
         public string caller_name {
-            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
             get {
                 return this._caller_name;
             }
-            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
             set {
                 // Non-key setters report unconditionally, so even assigning the current value
                 // marks the property as modified.
@@ -77,11 +72,9 @@ namespace W7CallerID {
         [DataMemberAttribute()]
         [EdmScalarPropertyAttribute(EntityKeyProperty=false, IsNullable=false)]
         public string caller_number {
-            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
             get {
                 return this._caller_number;
             }
-            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
             set {
                 this.ReportPropertyChanging("caller_number");
                 // Passing false rejects null: setting caller_number to null throws a
@@ -94,11 +87,9 @@ namespace W7CallerID {
         [DataMemberAttribute()]
         [EdmScalarPropertyAttribute(EntityKeyProperty=false, IsNullable=true)]
         public byte[] caller_image {
-            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
             get {
                 return StructuralObject.GetValidValue(this._caller_image);
             }
-            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
             set {
                 this.ReportPropertyChanging("caller_image");
                 // Null is accepted, so a caller without a picture keeps null here.
@@ -110,11 +101,9 @@ namespace W7CallerID {
         [DataMemberAttribute()]
         [EdmScalarPropertyAttribute(EntityKeyProperty=false, IsNullable=false)]
         public bool caller_blocked {
-            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
             get {
                 return this._caller_blocked;
             }
-            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
             set {
                 // A new caller starts with false, so callers are unblocked unless this is set.
                 this.ReportPropertyChanging("caller_blocked");
@@ -126,11 +115,9 @@ namespace W7CallerID {
         [DataMemberAttribute()]
         [EdmScalarPropertyAttribute(EntityKeyProperty=false, IsNullable=true)]
         public string caller_phonetype {
-            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
             get {
                 return this._caller_phonetype;
             }
-            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
             set {
                 this.ReportPropertyChanging("caller_phonetype");
                 this._caller_phonetype = StructuralObject.SetValidValue(value, true);
@@ -138,7 +125,6 @@ namespace W7CallerID {
             }
         }
         
-        [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
         public caller() {
         }
         
@@ -151,13 +137,11 @@ namespace W7CallerID {
         [XmlIgnore()]
         [EdmRelationshipNavigationPropertyAttribute("W7CallerIDModel", "FK_Caller", "log")]
         public EntityCollection<log> logs {
-            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
             get {
                 // The relationship and role names must match the model exactly. A mismatch fails
                 // at runtime, not at compile time.
                 return ((IEntityWithRelationships)(this)).RelationshipManager.GetRelatedCollection<log>("W7CallerIDModel.FK_Caller", "log");
             }
-            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
             set {
                 // A null assignment is ignored, so the collection is never replaced by null. This
                 // setter lets a serializer attach a deserialized collection.

@@ -23,7 +23,6 @@ namespace W7CallerID {
         
         private Nullable<int> _port;
 
-        [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
         public static email Createemail(string to) {
             email email = new email();
             email.to = to;
@@ -33,11 +32,9 @@ namespace W7CallerID {
         [DataMemberAttribute()]
         [EdmScalarPropertyAttribute(EntityKeyProperty=false, IsNullable=true)]
         public string smtp {
-            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
             get {
                 return this._smtp;
             }
-            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
             set {
                 this.ReportPropertyChanging("smtp");
                 // Null is allowed. No format check is made on the server name here, nor on the
@@ -50,11 +47,9 @@ namespace W7CallerID {
         [DataMemberAttribute()]
         [EdmScalarPropertyAttribute(EntityKeyProperty=false, IsNullable=true)]
         public string from {
-            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
             get {
                 return this._from;
             }
-            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
             set {
                 this.ReportPropertyChanging("from");
                 this._from = StructuralObject.SetValidValue(value, true);
@@ -65,11 +60,9 @@ namespace W7CallerID {
         [DataMemberAttribute()]
         [EdmScalarPropertyAttribute(EntityKeyProperty=true, IsNullable=false)]
         public string to {
-            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
             get {
                 return this._to;
             }
-            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
             set {
                 // Same guard as the other key setters. The change is reported only when the
                 // address actually differs, since a tracked entity's key cannot change.
@@ -86,11 +79,9 @@ namespace W7CallerID {
         [DataMemberAttribute()]
         [EdmScalarPropertyAttribute(EntityKeyProperty=false, IsNullable=true)]
         public string password {
-            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
             get {
                 return this._password;
             }
-            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
             set {
                 this.ReportPropertyChanging("password");
                 this._password = StructuralObject.SetValidValue(value, true);
@@ -101,11 +92,9 @@ namespace W7CallerID {
         [DataMemberAttribute()]
         [EdmScalarPropertyAttribute(EntityKeyProperty=false, IsNullable=true)]
         public Nullable<int> port {
-            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
             get {
                 return this._port;
             }
-            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
             set {
                 this.ReportPropertyChanging("port");
                 this._port = StructuralObject.SetValidValue(value);
@@ -113,7 +102,6 @@ namespace W7CallerID {
             }
         }
         
-        [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
         public email() {
         }
     }

@@ -22,7 +22,6 @@ namespace W7CallerID {
         
         private string _line;
 
-        [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
         public static log Createlog(int log_id, int caller_id, System.DateTime log_time) {
             log log = new log();
             log.log_id = log_id;
@@ -36,11 +35,9 @@ namespace W7CallerID {
         [DataMemberAttribute()]
         [EdmScalarPropertyAttribute(EntityKeyProperty=true, IsNullable=false)]
         public int log_id {
-            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
             get {
                 return this._log_id;
             }
-            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
             set {
                 if ((this._log_id != value)) {
                     this.ReportPropertyChanging("log_id");
@@ -53,11 +50,9 @@ namespace W7CallerID {
         [DataMemberAttribute()]
         [EdmScalarPropertyAttribute(EntityKeyProperty=false, IsNullable=false)]
         public int caller_id {
-            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
             get {
                 return this._caller_id;
             }
-            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
             set {
                 this.ReportPropertyChanging("caller_id");
                 this._caller_id = StructuralObject.SetValidValue(value);
@@ -68,11 +63,9 @@ namespace W7CallerID {
         [DataMemberAttribute()]
         [EdmScalarPropertyAttribute(EntityKeyProperty=false, IsNullable=false)]
         public System.DateTime log_time {
-            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
             get {
                 return this._log_time;
             }
-            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
             set {
                 this.ReportPropertyChanging("log_time");
                 // Non-nullable, so an entry built with new log() and never given a time keeps
@@ -85,11 +78,9 @@ namespace W7CallerID {
         [DataMemberAttribute()]
         [EdmScalarPropertyAttribute(EntityKeyProperty=false, IsNullable=true)]
         public string line {
-            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
             get {
                 return this._line;
             }
-            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
             set {
                 this.ReportPropertyChanging("line");
                 // Null is allowed, so an entry may have no line value.
@@ -98,7 +89,6 @@ namespace W7CallerID {
             }
         }
         
-        [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
         public log() {
         }
         
@@ -111,12 +101,10 @@ namespace W7CallerID {
         [XmlIgnore()]
         [EdmRelationshipNavigationPropertyAttribute("W7CallerIDModel", "FK_Caller", "caller")]
         public caller caller {
-            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
             get {
                 // Value is null when no caller is related to this entry or present in the context.
                 return ((IEntityWithRelationships)(this)).RelationshipManager.GetRelatedReference<caller>("W7CallerIDModel.FK_Caller", "caller").Value;
             }
-            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
             set {
                 ((IEntityWithRelationships)(this)).RelationshipManager.GetRelatedReference<caller>("W7CallerIDModel.FK_Caller", "caller").Value = value;
             }
@@ -129,11 +117,9 @@ namespace W7CallerID {
         [DataMemberAttribute()]
         [BrowsableAttribute(false)]
         public EntityReference<caller> callerReference {
-            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
             get {
                 return ((IEntityWithRelationships)(this)).RelationshipManager.GetRelatedReference<caller>("W7CallerIDModel.FK_Caller", "caller");
             }
-            [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining | global ::System.Runtime.CompilerServices.MethodImplOptions.NoOptimization)]
             set {
                 // Null is ignored, matching the collection setter on caller, so assignment never
                 // clears the reference object.

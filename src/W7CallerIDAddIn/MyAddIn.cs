@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using Microsoft.MediaCenter.Hosting;
 using Microsoft.MediaCenter.UI;
 
@@ -9,7 +8,6 @@ namespace W7CallerID
 {
     public class MyAddIn : IAddInModule, IAddInEntryPoint
     {
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Initialize(
           Dictionary<string, object> appInfo,
           Dictionary<string, object> entryPointInfo)
@@ -18,14 +16,12 @@ namespace W7CallerID
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Uninitialize()
         {
             // Do nothing
         }
 
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public MyAddIn()
         {
         }
@@ -34,7 +30,6 @@ namespace W7CallerID
         /// Entry point called by Media Center; sets single instance before starting the main
         /// program.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Launch(AddInHost host)
         {
             // Force Single Instance
