@@ -20,7 +20,7 @@ namespace W7CallerID
 {
     /// <summary>
     /// Settings window for modems, Bluetooth devices, the modem terminal, receivers, e-mails,
-    /// contact import and the hash option. Save and Close hide the form rather than close it.
+    /// contact import and the call duration option. Save and Close hide the form rather than close it.
     /// </summary>
     public class Settings : Form
     {
@@ -65,9 +65,9 @@ namespace W7CallerID
         private DataGridViewCheckBoxColumn bluetoothActiveColumn;
         private DataGridViewCheckBoxColumn bluetoothSpeechColumn;
         private TabPage generalTabPage;
-        private ComboBox hashComboBox;
-        private Label hashLabel;
-        private GroupBox hashGroupBox;
+        private ComboBox durationComboBox;
+        private Label durationLabel;
+        private GroupBox durationGroupBox;
 
         public static Google.GData.Contacts.ContactsService GContactService = null;
         private static Logger logger = LogManager.GetCurrentClassLogger();
@@ -141,9 +141,9 @@ namespace W7CallerID
             this.outlookGroupBox = new GroupBox();
             this.outlookImportButton = new Button();
             this.generalTabPage = new TabPage();
-            this.hashGroupBox = new GroupBox();
-            this.hashLabel = new Label();
-            this.hashComboBox = new ComboBox();
+            this.durationGroupBox = new GroupBox();
+            this.durationLabel = new Label();
+            this.durationComboBox = new ComboBox();
             this.closeButton = new Button();
             this.settingsTabControl.SuspendLayout();
             this.modemsTabPage.SuspendLayout();
@@ -158,7 +158,7 @@ namespace W7CallerID
             this.contactsTabPage.SuspendLayout();
             this.outlookGroupBox.SuspendLayout();
             this.generalTabPage.SuspendLayout();
-            this.hashGroupBox.SuspendLayout();
+            this.durationGroupBox.SuspendLayout();
             this.SuspendLayout();
             // 
             // saveButton
@@ -551,7 +551,7 @@ namespace W7CallerID
             // 
             // generalTabPage
             // 
-            this.generalTabPage.Controls.Add(this.hashGroupBox);
+            this.generalTabPage.Controls.Add(this.durationGroupBox);
             this.generalTabPage.Location = new Point(4, 22);
             this.generalTabPage.Name = StringResources.StringTable.GetString(4452);
             this.generalTabPage.Size = new Size(417, 258);
@@ -559,38 +559,38 @@ namespace W7CallerID
             this.generalTabPage.Text = StringResources.StringTable.GetString(4472);
             this.generalTabPage.UseVisualStyleBackColor = true;
             // 
-            // hashGroupBox
+            // durationGroupBox
             // 
-            this.hashGroupBox.Controls.Add(this.hashLabel);
-            this.hashGroupBox.Controls.Add(this.hashComboBox);
-            this.hashGroupBox.Font = new Font(StringResources.StringTable.GetString(4486), 8.25F, FontStyle.Bold, GraphicsUnit.Point, ((byte)(0)));
-            this.hashGroupBox.Location = new Point(52, 73);
-            this.hashGroupBox.Name = StringResources.StringTable.GetString(4530);
-            this.hashGroupBox.Size = new Size(312, 96);
-            this.hashGroupBox.TabIndex = 7;
-            this.hashGroupBox.TabStop = false;
+            this.durationGroupBox.Controls.Add(this.durationLabel);
+            this.durationGroupBox.Controls.Add(this.durationComboBox);
+            this.durationGroupBox.Font = new Font(StringResources.StringTable.GetString(4486), 8.25F, FontStyle.Bold, GraphicsUnit.Point, ((byte)(0)));
+            this.durationGroupBox.Location = new Point(52, 73);
+            this.durationGroupBox.Name = StringResources.StringTable.GetString(4530);
+            this.durationGroupBox.Size = new Size(312, 96);
+            this.durationGroupBox.TabIndex = 7;
+            this.durationGroupBox.TabStop = false;
             // 
-            // hashLabel
+            // durationLabel
             // 
-            this.hashLabel.AutoSize = true;
-            this.hashLabel.Location = new Point(91, 18);
-            this.hashLabel.Name = StringResources.StringTable.GetString(4552);
-            this.hashLabel.Size = new Size(101, 13);
-            this.hashLabel.TabIndex = 0;
-            this.hashLabel.Text = StringResources.StringTable.GetString(4568);
+            this.durationLabel.AutoSize = true;
+            this.durationLabel.Location = new Point(91, 18);
+            this.durationLabel.Name = StringResources.StringTable.GetString(4552);
+            this.durationLabel.Size = new Size(101, 13);
+            this.durationLabel.TabIndex = 0;
+            this.durationLabel.Text = StringResources.StringTable.GetString(4568);
             // 
-            // hashComboBox
+            // durationComboBox
             // 
-            this.hashComboBox.FormattingEnabled = true;
-            this.hashComboBox.Items.AddRange(new object[] {
+            this.durationComboBox.FormattingEnabled = true;
+            this.durationComboBox.Items.AddRange(new object[] {
                 StringResources.StringTable.GetString(4602),
                 StringResources.StringTable.GetString(4608),
                 StringResources.StringTable.GetString(4616),
                 StringResources.StringTable.GetString(4624)});
-            this.hashComboBox.Location = new Point(94, 44);
-            this.hashComboBox.Name = StringResources.StringTable.GetString(4632);
-            this.hashComboBox.Size = new Size(121, 21);
-            this.hashComboBox.TabIndex = 1;
+            this.durationComboBox.Location = new Point(94, 44);
+            this.durationComboBox.Name = StringResources.StringTable.GetString(4632);
+            this.durationComboBox.Size = new Size(121, 21);
+            this.durationComboBox.TabIndex = 1;
             // 
             // closeButton
             // 
@@ -631,8 +631,8 @@ namespace W7CallerID
             this.contactsTabPage.PerformLayout();
             this.outlookGroupBox.ResumeLayout(false);
             this.generalTabPage.ResumeLayout(false);
-            this.hashGroupBox.ResumeLayout(false);
-            this.hashGroupBox.PerformLayout();
+            this.durationGroupBox.ResumeLayout(false);
+            this.durationGroupBox.PerformLayout();
             this.ResumeLayout(false);
         }
 
@@ -665,7 +665,7 @@ namespace W7CallerID
             // If several settings rows exist, the last one read decides the selection.
             foreach (setting item in W7Content.settings)
             {
-                hashComboBox.SelectedItem = item.hash;
+                durationComboBox.SelectedItem = item.hash;
             }
 
             // The count covers both grids. Detection runs only when nothing is saved. If detection
@@ -829,13 +829,13 @@ namespace W7CallerID
 
         private void saveButton_Click(object sender, EventArgs e)
         {
-            // Every settings row gets the same hash choice; with nothing selected, the
+            // Every settings row gets the same duration choice; with nothing selected, the
             // string-table default is stored.
             foreach (setting item in W7Content.settings)
             {
-                if (hashComboBox.SelectedItem != null)
+                if (durationComboBox.SelectedItem != null)
                 {
-                    item.hash = hashComboBox.SelectedItem.ToString();
+                    item.hash = durationComboBox.SelectedItem.ToString();
                 }
                 else
                 {

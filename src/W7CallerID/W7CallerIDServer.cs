@@ -47,7 +47,7 @@ namespace W7CallerID
         private static string key = "";
         private static Boolean AuthAndUpdate = true;
         private static bool hasError = false;
-        private static bool[] blackList = new bool[10];
+        private static bool[] hangingUp = new bool[10];
         private static bool[] hangUp = new bool[15];
         private static Dictionary<int, BluetoothClient> bluetoothClients = new Dictionary<int, BluetoothClient>();
         private static List<DateTime> lastTime= new List<DateTime>();
@@ -151,10 +151,10 @@ namespace W7CallerID
             }
 
             contextMenu = new ContextMenu();
-            contextMenu.MenuItems.Add("Change Number", new EventHandler(OnMail2Click));
-            contextMenu.MenuItems.Add("Receivers", new EventHandler(OnDatabaseClick));
-            contextMenu.MenuItems.Add("Settings", new EventHandler(OnSupportClick));
-            contextMenu.MenuItems.Add("About", new EventHandler(OnHelpClick));
+            contextMenu.MenuItems.Add("Change Number", new EventHandler(OnLogsClick));
+            contextMenu.MenuItems.Add("Receivers", new EventHandler(OnCallersClick));
+            contextMenu.MenuItems.Add("Settings", new EventHandler(OnSettingsClick));
+            contextMenu.MenuItems.Add("About", new EventHandler(OnAboutClick));
             contextMenu.MenuItems.Add("Exit", new EventHandler(OnExitClick));
 
             Icon ic = new Icon("LogoGalvaNix-Multisite-SocialMedia-2.ico", 40, 40);
@@ -192,7 +192,7 @@ namespace W7CallerID
             }
         }
 
-        private void OnHelpClick(Object o, EventArgs e)
+        private void OnAboutClick(Object o, EventArgs e)
         {
             try
             {
@@ -205,13 +205,13 @@ namespace W7CallerID
             }
             catch (Exception ex)
             {
-                _logger.Error(" OnHelpClick -> " + ex.Message);
+                _logger.Error(" OnAboutClick -> " + ex.Message);
                 OnExitClick(o, e);
             }
             
         }
 
-        private void OnDatabaseClick(Object o, EventArgs e)
+        private void OnCallersClick(Object o, EventArgs e)
         {
             try
             {
@@ -220,12 +220,12 @@ namespace W7CallerID
             }
             catch (Exception ex)
             {
-                _logger.Error(" OnDatabaseClick -> " + ex.Message);
+                _logger.Error(" OnCallersClick -> " + ex.Message);
                 OnExitClick(o, e);
             }            
         }
 
-        private void OnMail2Click(Object o, EventArgs e)
+        private void OnLogsClick(Object o, EventArgs e)
         {
             try
             {
@@ -234,7 +234,7 @@ namespace W7CallerID
             }
             catch (Exception ex)
             {
-                _logger.Error(" OnMail2Click -> " + ex.Message);
+                _logger.Error(" OnLogsClick -> " + ex.Message);
                 OnExitClick(o, e);
             }            
         }
@@ -247,7 +247,7 @@ namespace W7CallerID
                 sc.ShowDialog();
                 if (sc.ValueFromParent)
                 {
-                    if (!blackList[ModemID])
+                    if (!hangingUp[ModemID])
                     {
                         HangUp(ModemID);
                     }
@@ -259,7 +259,7 @@ namespace W7CallerID
             }            
         }
 
-        private void OnSupportClick(Object o, EventArgs e)
+        private void OnSettingsClick(Object o, EventArgs e)
         {
             try
             {
@@ -298,7 +298,7 @@ namespace W7CallerID
             }
             catch (Exception ex)
             {
-                _logger.Error("OnSupportClick" + ex.Message);
+                _logger.Error("OnSettingsClick" + ex.Message);
                 OnExitClick(o, e);
             }
 
@@ -455,11 +455,11 @@ namespace W7CallerID
 
                     foreach (var a in ReceiverList)
                     {
-                        ThreadStart annotation;
-                        if (a.name.Contains("(WEB)")) { annotation = new ThreadStart(delegate() { uriCall(cid, a.name); }); }
-                        else if (a.name.Contains("(Speak)")) { annotation = new ThreadStart(delegate() { Uri(cid, a.name); }); }
-                        else { annotation = new ThreadStart(delegate() { SendToReceiver(cid, a.name, a.port.ToString()); }); }
-                        Thread myThread = new Thread(annotation);
+                        ThreadStart forward;
+                        if (a.name.Contains("(WEB)")) { forward = new ThreadStart(delegate() { uriCall(cid, a.name); }); }
+                        else if (a.name.Contains("(Speak)")) { forward = new ThreadStart(delegate() { popupCall(cid, a.name); }); }
+                        else { forward = new ThreadStart(delegate() { SendToReceiver(cid, a.name, a.port.ToString()); }); }
+                        Thread myThread = new Thread(forward);
                         myThread.Start();
                         Thread.Sleep(200);
                     }
@@ -490,7 +490,7 @@ namespace W7CallerID
                     {
                         if (_r.caller_blocked)
                         {
-                            if (!blackList[CorrectModem])
+                            if (!hangingUp[CorrectModem])
                             {
                                 HangUp(CorrectModem);
                             }
@@ -638,7 +638,7 @@ namespace W7CallerID
 
         public void HangUp(int ModemID)
         {
-            if (!blackList[ModemID])
+            if (!hangingUp[ModemID])
             {
                 Hang(ModemID);
             }
@@ -762,7 +762,7 @@ namespace W7CallerID
 
         private static void Hang(int ModemID)
         {
-            bool foundCorrectCounter = false;
+            bool isBluetooth = false;
             W7CallerIDEntities database;
             database = new W7CallerIDEntities(SystemHelper.GetConnectionString());
             int count = 0;
@@ -774,7 +774,7 @@ namespace W7CallerID
             {
                 if (count == ModemID)
                 {
-                    foundCorrectCounter = false;
+                    isBluetooth = false;
                 }
                 count++;
             }
@@ -787,12 +787,12 @@ namespace W7CallerID
             {
                 if (count == ModemID)
                 {
-                    foundCorrectCounter = true;
+                    isBluetooth = true;
                 }
                 count++;
             }
 
-            if (!foundCorrectCounter)
+            if (!isBluetooth)
             {
                 WaitCallback myDelegate = new WaitCallback(delegate(object o) { hangupwait(ModemID); });
                 ThreadPool.QueueUserWorkItem(myDelegate);
@@ -808,11 +808,11 @@ namespace W7CallerID
             bool ret = false;
             Process xlProcesses = new Process();
             xlProcesses.Refresh();
-            foreach (Process xlP in Process.GetProcesses())
+            foreach (Process process in Process.GetProcesses())
             {
-                if (xlP.ProcessName.Contains(windowName))
+                if (process.ProcessName.Contains(windowName))
                 {
-                    string pf = xlP.MainModule.ModuleName;
+                    string pf = process.MainModule.ModuleName;
                     MessageBox.Show(pf);
                     ret = true;
                 }
@@ -847,7 +847,7 @@ namespace W7CallerID
             return false;
         }
 
-        void Uri(WcfService.CallerID c, string uri)
+        void popupCall(WcfService.CallerID c, string uri)
         {
             try
             {
@@ -892,7 +892,7 @@ namespace W7CallerID
             }
             catch (Exception ex)
             {
-                _logger.Error("Uri " + ex.Message);
+                _logger.Error("popupCall " + ex.Message);
             }
         }
 
@@ -933,9 +933,9 @@ namespace W7CallerID
                     c.Image.Save(path, System.Drawing.Imaging.ImageFormat.Jpeg);
                 }
 
-                uri = uri.Replace(@"*TEL*", System.Uri.EscapeDataString(c.Number));
-                uri = uri.Replace(@"*NUM*", System.Uri.EscapeDataString(c.Line));
-                uri = uri.Replace(@"*NOME*", System.Uri.EscapeDataString(c.Name ?? ""));
+                uri = uri.Replace(@"*TEL*", Uri.EscapeDataString(c.Number));
+                uri = uri.Replace(@"*NUM*", Uri.EscapeDataString(c.Line));
+                uri = uri.Replace(@"*NOME*", Uri.EscapeDataString(c.Name ?? ""));
                 uri = uri.Replace(@"*DUR*", (c.Duration * 1000).ToString());
                 uri = uri.Replace(@"*IMAGEM*", "http://localhost/" + Environment.MachineName + "/" + pathname);
                 System.Net.WebRequest req = System.Net.WebRequest.Create(uri);
@@ -1022,9 +1022,9 @@ namespace W7CallerID
                                 break;
 
                             responseData = System.Text.Encoding.ASCII.GetString(readbuffer, 0, bytes);
-                            var cnn = HandleNumbers(responseData);
-                            string caller = cnn;
-                            if (cnn != string.Empty)
+                            var number = HandleNumbers(responseData);
+                            string caller = number;
+                            if (number != string.Empty)
                             {
                                 tempblockDuration = callDurationStatic;
 
@@ -1041,7 +1041,7 @@ namespace W7CallerID
                                     if (AuthAndUpdate)
                                     {
                                         cid.Name = caller;
-                                        cid.Number = cnn;
+                                        cid.Number = number;
                                         cid.Line = ModemName;
                                         cid = CheckPhoneNumber(cid, ModemID);
                                     }
@@ -1077,11 +1077,11 @@ namespace W7CallerID
 
                                     foreach (var a in ReceiverList)
                                     {
-                                        ThreadStart annotation;
-                                        if (a.name.Contains("(WEB)")) { annotation = new ThreadStart(delegate() { uriCall(cid, a.name); }); }
-                                        else if (a.name.Contains("(Speak)")) { annotation = new ThreadStart(delegate() { Uri(cid, a.name); }); }
-                                        else { annotation = new ThreadStart(delegate() { SendToReceiver(cid, a.name, a.port.ToString()); }); }
-                                        Thread myThread = new Thread(annotation);
+                                        ThreadStart forward;
+                                        if (a.name.Contains("(WEB)")) { forward = new ThreadStart(delegate() { uriCall(cid, a.name); }); }
+                                        else if (a.name.Contains("(Speak)")) { forward = new ThreadStart(delegate() { popupCall(cid, a.name); }); }
+                                        else { forward = new ThreadStart(delegate() { SendToReceiver(cid, a.name, a.port.ToString()); }); }
+                                        Thread myThread = new Thread(forward);
                                         myThread.Start();
                                         Thread.Sleep(200);
                                     }
@@ -1206,7 +1206,7 @@ namespace W7CallerID
             }
             catch (Exception ex)
             {
-                _logger.Error("svc4n #" + ex.Message);
+                _logger.Error("NormalizeNumber " + ex.Message);
             }
 
             return num;
@@ -1238,7 +1238,7 @@ namespace W7CallerID
 
         static void hangupwait(int i)
         {
-            blackList[i] = true;
+            hangingUp[i] = true;
 
             try
             {
@@ -1279,7 +1279,7 @@ namespace W7CallerID
             }
             finally
             {
-                blackList[i] = false;
+                hangingUp[i] = false;
             }
         }
 
@@ -1381,8 +1381,8 @@ namespace W7CallerID
                     mySerialPort.Add(new System.IO.Ports.SerialPort());
                     mySerialPort[ModemIndex].PortName = modem.port;
                     int modemId = ModemIndex;
-                    Thread threadc4 = new Thread(delegate() { ListenBluetooth(modem.port, modem.name, modemId); });
-                    threadc4.Start();
+                    Thread listenThread = new Thread(delegate() { ListenBluetooth(modem.port, modem.name, modemId); });
+                    listenThread.Start();
                     System.Threading.Thread.Sleep(200);
                     ModemIndex++;
                 }
@@ -1515,7 +1515,7 @@ namespace W7CallerID
 
             public void HangUp(int ModemID)
             {
-                if (!W7CallerIDServer.blackList[ModemID])
+                if (!W7CallerIDServer.hangingUp[ModemID])
                 {
                     W7CallerIDServer.Hang(ModemID);
                 }

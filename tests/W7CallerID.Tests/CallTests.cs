@@ -135,7 +135,7 @@ namespace W7CallerID.Tests
             Server.HangUp(0);
             Assert.True(Eventually(() => modem.Written.Contains("AT+VTD=?")), LoggedText);
             Assert.StartsWith("ATZ", modem.Written);
-            Assert.True(Eventually(() => !((bool[])Field(typeof(W7CallerIDServer), "blackList"))[0]));
+            Assert.True(Eventually(() => !((bool[])Field(typeof(W7CallerIDServer), "hangingUp"))[0]));
         }
 
         [Fact]

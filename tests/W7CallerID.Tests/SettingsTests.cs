@@ -52,7 +52,7 @@ namespace W7CallerID.Tests
                 bluetooth[0, 0].Value = "Phone six";
                 receivers[2, 0].Value = false;
                 emails.Rows[0].Cells["smtp"].Value = "mail.localhost";
-                Control<ComboBox>(settings, "hashComboBox").SelectedIndex = 0;
+                Control<ComboBox>(settings, "durationComboBox").SelectedIndex = 0;
                 Call(settings, "saveButton_Click", null, EventArgs.Empty);
                 Assert.False(settings.Visible);
             });
