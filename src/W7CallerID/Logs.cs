@@ -233,16 +233,11 @@ namespace W7CallerID
             {
                 var db = new W7CallerIDEntities(SystemHelper.GetConnectionString());
 
-                System.Data.Entity.Core.Objects.ObjectSet<log> set = db.logs;
-
-                var logs = from log in set
-                           select log;
-
                 // Each log is loaded and then marked deleted. Nothing is removed until
                 // SaveChanges.
                 foreach (var log in db.logs)
                 {
-                    db.logs.DeleteObject(log);//could use set instead
+                    db.logs.DeleteObject(log);
                 }
 
                 //Save changes

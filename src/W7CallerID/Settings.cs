@@ -1470,7 +1470,7 @@ namespace W7CallerID
             // A caller_id of 0 is read as "not stored yet".
             if (callerId == 0)
             {
-                newCaller.caller_id = ExtensionMethods.NextId<caller, int>(context.callers, c => c.caller_id);
+                newCaller.caller_id = context.callers.NextId(c => c.caller_id);
                 context.callers.AddObject(newCaller);
                 context.SaveChanges();
                 context.Dispose();

@@ -438,18 +438,13 @@ namespace W7CallerID
                     }
 
 
-                    WcfService.CallerID CallerLocal = new WcfService.CallerID();
-                    CallerLocal = cid;
-
-                    WcfService.CallerID cidlog = new WcfService.CallerID();
-                    cidlog = cid;
 
                     if (AuthAndUpdate)
                     {
                         AddCallerToDataBase(cid, CorrectModem);
                     }   
                     
-                    Thread ts = new Thread(delegate() { caller_CallReceived(CallerLocal, CorrectModem); });
+                    Thread ts = new Thread(delegate() { caller_CallReceived(cid, CorrectModem); });
                     ts.Start();
                     Thread.Sleep(200);
 
@@ -464,7 +459,7 @@ namespace W7CallerID
                         Thread.Sleep(200);
                     }
 
-                    SendEmail(cidlog);
+                    SendEmail(cid);
                 }
 
             }
@@ -806,8 +801,6 @@ namespace W7CallerID
         private bool IsWindowOpen(string windowName)
         {
             bool ret = false;
-            Process xlProcesses = new Process();
-            xlProcesses.Refresh();
             foreach (Process process in Process.GetProcesses())
             {
                 if (process.ProcessName.Contains(windowName))
@@ -1060,18 +1053,13 @@ namespace W7CallerID
                                         noname.Dispose();
                                     }
 
-                                    WcfService.CallerID CallerLocal = new WcfService.CallerID();
-                                    CallerLocal = cid;
-
-                                    WcfService.CallerID cidlog = new WcfService.CallerID();
-                                    cidlog = cid;
 
                                     if (AuthAndUpdate)
                                     {
                                         AddCallerToDataBase(cid, ModemID);
                                     }  
                                     
-                                    Thread ts = new Thread(delegate() { caller_CallReceived(CallerLocal, ModemID); });
+                                    Thread ts = new Thread(delegate() { caller_CallReceived(cid, ModemID); });
                                     ts.Start();
                                     Thread.Sleep(200);
 
@@ -1086,7 +1074,7 @@ namespace W7CallerID
                                         Thread.Sleep(200);
                                     }
 
-                                    SendEmail(cidlog);
+                                    SendEmail(cid);
                                 }
                                 catch (Exception e)
                                 {
@@ -1460,8 +1448,7 @@ namespace W7CallerID
             {
                 try
                 {
-                    string aux = responseData;
-                    caller = responseData.Substring(aux.IndexOf("\"") + 1, responseData.IndexOf(@"""", aux.IndexOf("\"") + 1) - responseData.IndexOf("\"") - 1);
+                    caller = responseData.Substring(responseData.IndexOf("\"") + 1, responseData.IndexOf(@"""", responseData.IndexOf("\"") + 1) - responseData.IndexOf("\"") - 1);
                     caller = caller.Trim().Replace("\"", "");
                     caller = NormalizeNumber(caller);
                 }
