@@ -512,13 +512,13 @@ namespace W7CallerID
         {
             try
             {
-                int countID = FindCallerIDInDatabase(c);
+                int callerId = FindCallerIDInDatabase(c);
                 W7CallerIDEntities database = new W7CallerIDEntities(SystemHelper.GetConnectionString());
                 log logToSave = new log();
                 int id = (database.logs.NextId(x => x.log_id) + CorrectModem);
                 logToSave.log_id = id;
                 logToSave.log_time = DateTime.Now;
-                logToSave.caller_id = countID;
+                logToSave.caller_id = callerId;
                 logToSave.line = c.Line;
                 database.logs.AddObject(logToSave);
                 database.SaveChanges();
@@ -532,15 +532,15 @@ namespace W7CallerID
         private int FindCallerIDInDatabase(WcfService.CallerID CallerID)
         {
             W7CallerIDEntities database;
-            int count;
+            int callerId;
             database = new W7CallerIDEntities(SystemHelper.GetConnectionString());
-            var vcount = from d in database.callers
-                         where d.caller_number == CallerID.Number
-                         select d.caller_id;
+            var callerIds = from d in database.callers
+                            where d.caller_number == CallerID.Number
+                            select d.caller_id;
 
-            count = vcount.SingleOrDefault<int>();
+            callerId = callerIds.SingleOrDefault<int>();
 
-            if (count == 0)
+            if (callerId == 0)
             {
                 caller cal = new caller();
                 cal.caller_number = CallerID.Number;
@@ -550,9 +550,9 @@ namespace W7CallerID
                 cal.caller_id = id;
                 database.callers.AddObject(cal);
                 database.SaveChanges();
-                count = id;
+                callerId = id;
             }
-            return count;
+            return callerId;
         }
 
         private void SendToReceiver(WcfService.CallerID c, string host, string port)
@@ -958,9 +958,9 @@ namespace W7CallerID
             {
                 while (exitProgram && clients == bluetoothClients)
                 {
-                    var ipAddress = BluetoothAddress.Parse(portNumber);
+                    var address = BluetoothAddress.Parse(portNumber);
                     var service = BluetoothService.Handsfree;
-                    var ep = new BluetoothEndPoint(ipAddress, service);
+                    var ep = new BluetoothEndPoint(address, service);
                     BluetoothClient cli = new BluetoothClient();
                     lock (clients) clients[ModemID] = cli;
                     try
