@@ -20,7 +20,8 @@ namespace W7CallerID
 {
     /// <summary>
     /// Settings window for modems, Bluetooth devices, the modem terminal, receivers, e-mails,
-    /// contact import and the call duration option. Save and Close hide the form rather than close it.
+    /// contact import and the call duration option. Save and Close hide the form rather than close
+    /// it.
     /// </summary>
     public class Settings : Form
     {

@@ -437,8 +437,6 @@ namespace W7CallerID
                         noname.Dispose();
                     }
 
-
-
                     if (AuthAndUpdate)
                     {
                         AddCallerToDataBase(cid, CorrectModem);
@@ -1052,7 +1050,6 @@ namespace W7CallerID
                                         cid.Image = new Bitmap(noname, size);
                                         noname.Dispose();
                                     }
-
 
                                     if (AuthAndUpdate)
                                     {
