@@ -1387,7 +1387,9 @@ namespace W7CallerID
             // Disposing the loaded image lets go of the saved attachment file.
             image.Dispose();
             Rectangle section = new Rectangle(offset, new Size(200, 200));
-            return CropImage(scaled, section);
+            Bitmap cropped = CropImage(scaled, section);
+            scaled.Dispose();
+            return cropped;
         }
 
         /// <summary>
@@ -1399,6 +1401,7 @@ namespace W7CallerID
             Bitmap bitmap = new Bitmap(section.Width, section.Height);
             Graphics graphics = Graphics.FromImage(bitmap);
             graphics.DrawImage(source, 0, 0, section, GraphicsUnit.Pixel);
+            graphics.Dispose();
             return bitmap;
         }
 
